@@ -275,7 +275,7 @@ internal partial class GeometryUpdater
         {
             // A copy goes into final, so the initial block keeps its original position for later
             // lookups.
-            var b1 = b.Dup1();
+            var b1 = (Block)b.Dup1();
             b1.position = b.position + move;
             b1.rotation = b.rotation;
             b1.group = grp;
@@ -727,7 +727,7 @@ internal partial class GeometryUpdater
                                         position = pos,
                                         direction = step,
                                     });
-                                    SoundEffect(Geometry.Fx.Weld, (Vector3)(pos) + 0.5f * (Vector3Int)step);
+                                    SoundEffect(Geometry.Fx.Weld, (Vector3)(pos) + 0.5f * (Vector3)(Vector3Int)step);
                                 }
                             }
                         }
@@ -1005,7 +1005,7 @@ internal partial class GeometryUpdater
             }
             if (effective)
             {
-                SoundEffect(extend ? Geometry.Fx.PusherExtend : Geometry.Fx.PusherContract, pb.position);
+                SoundEffect(extend ? Geometry.Fx.Push : Geometry.Fx.Retract, pb.position);
             }
             else if (peg.initial_inertia != UnitVector3Int.zero)
             {

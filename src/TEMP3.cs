@@ -1,4 +1,3 @@
-using Geometry;
 using System.Collections.Generic;
 using UnityEngine;
 

@@ -6,7 +6,6 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
-using Ev = GameEvents.Events;
 
 namespace NanIndustryVR
 {

@@ -2,7 +2,6 @@ using BaroqueUI;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
-using Ev = GameEvents.Events;
 
 namespace NanIndustryVR
 {

@@ -3,7 +3,6 @@ using GameEvent = System.Action;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
-using Ev = GameEvents.Events;
 using ETouchpadHighlight = NanIndustryVR.CustomizeController.ETouchpadHighlight;
 
 namespace NanIndustryVR

@@ -119,8 +119,8 @@ public static class Level {
 	public static SolutionFile LoadSolution(LevelFile level, int sol_num) {
 		string filename = GetSolutionFileName(level, sol_num);
 		// A missing or unreadable file yields an empty solution that still remembers its path, so
-		// saving it later creates the file.
-		var result = LoadJson<SolutionFile>(filename) ?? new SolutionFile();
+		// saving it later creates the file. It starts at the level's input rate.
+		var result = LoadJson<SolutionFile>(filename) ?? new SolutionFile { min_input_steps = level.min_input_steps };
 		result.source_file = filename;
 		return result;
 	}

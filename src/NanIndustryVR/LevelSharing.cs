@@ -63,11 +63,12 @@ public class LevelSharing : MonoBehaviour {
             // verbatim, and no score is sent.
             if (response.StartsWith("OK:"))
             {
+                PickLevelGroup.StartSendingScore(level, true);
+                if (!this) return;  // the dialog was closed while waiting
                 Elem<Text>("Commands/2/Text").text = "✓";
                 Elem<Transform>("Commands/2/Text").localScale = Vector3.one * 2.5f;
-                PickLevelGroup.StartSendingScore(level, true);
             }
-            else
+            else if (this)
             {
                 Elem<Text>("Commands/2/Text").text = response;
             }

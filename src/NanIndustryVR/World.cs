@@ -210,7 +210,7 @@ namespace NanIndustryVR
             get
             {
                 Geometry unused;
-                return compute_geom.TryGetAnswer(out unused);
+                return compute_geom.TryGetAnswer(out unused) && block_cells != null;
             }
         }
 
@@ -446,6 +446,7 @@ namespace NanIndustryVR
 
                 /* convert into a GameObject */
                 var ob = new GameObject("walls" + kind);
+                objects_to_destroy.Add(ob);
                 var mf = ob.AddComponent<MeshFilter>();
                 mf.sharedMesh = mesh1;
                 var mr = ob.AddComponent<MeshRenderer>();
@@ -940,11 +941,15 @@ namespace NanIndustryVR
             SaveModelChanges();
         }
 
+        static float autosave_time;     // static: each edit replaces the World, which must not restart the 30 s
+
         IEnumerator AutoSave()
         {
             while (true)
             {
-                yield return new WaitForSeconds(30);
+                if (autosave_time <= Time.time)
+                    autosave_time = Time.time + 30;
+                yield return new WaitForSeconds(autosave_time - Time.time);
                 SaveModelChanges();
             }
         }
