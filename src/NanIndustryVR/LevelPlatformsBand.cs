@@ -451,7 +451,9 @@ namespace NanIndustryVR
             }
             // Cleared again so a null target always leaves no auto-scroll.
             auto_scroll = null;
-            if (target != null)
+            // A target already near the centre starts none: that coroutine would end before
+            // StartCoroutine returns, leaving auto_scroll set and the thumbsticks ignored.
+            if (target != null && Mathf.Abs(target.transform.position.x) > 0.6f)
                 auto_scroll = StartCoroutine(_AutoScroll());
 
             IEnumerator _AutoScroll()
