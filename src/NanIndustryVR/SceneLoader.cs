@@ -122,10 +122,8 @@ namespace NanIndustryVR
             if (ctrl.index >= customize_controllers.Length)
                 Array.Resize(ref customize_controllers, ctrl.index + 1);
             var cc = customize_controllers[ctrl.index];
-            if (cc == null || cc.controller != ctrl)
+            if (cc == null)
             {
-                if (cc != null)
-                    Destroy(cc.gameObject);
                 cc = Instantiate(game_prefabs.customizeController, ctrl.transform, false);
                 cc.controller = ctrl;
                 customize_controllers[ctrl.index] = cc;

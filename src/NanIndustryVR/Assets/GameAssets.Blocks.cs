@@ -43,7 +43,6 @@ namespace NanIndustryVR
         static void CreateMaterials(GamePrefabs p)
         {
             p.standardShader = Shader.Find("Standard");
-            p.standardHighVisShader = Shader.Find("Standard High Visibility");
             standard_shader = p.standardShader;
             var line_shader = Shader.Find("Unlit/Color");
             var fade = new Color(1, 1, 1, 0.5f);
@@ -60,7 +59,6 @@ namespace NanIndustryVR
             p.transparentInputMaterial = Mat("transparent input", new Color(0.3f, 1, 0.3f, 0.3f));
             p.transparentOutputMaterial = Mat("transparent output", new Color(0.3f, 0.3f, 1, 0.3f));
             p.generalFadeMaterial = Mat("general fade", fade, Shader.Find("Standard Fade"));
-            p.internalDepthNormalsMaterial = Mat("internal depth normals", Color.white, Shader.Find("Hidden/Internal-DepthNormalsTexture"));
             p.selectionNormalMaterial = Mat("selection normal", new Color(1, 1, 1, 0.4f));
             p.selectionActiveMaterial = Mat("selection active", new Color(1, 1, 0, 0.5f));
             p.selectionMovingMaterial = Mat("selection moving", new Color(0, 1, 1, 0.5f));
@@ -104,7 +102,6 @@ namespace NanIndustryVR
                 block_meshes[tag] = mesh;
                 p.prebuiltBlockPrefabs[tag] = MeshPrefab("block " + name, mesh, mats);
             }
-            p.completePusherPrefabs = new Transform[0];
 
             p.products = new ProductDefinition[PRODUCT_COUNT];
             for (int k = 0; k < PRODUCT_COUNT; k++)

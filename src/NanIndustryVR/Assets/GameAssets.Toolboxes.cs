@@ -54,7 +54,6 @@ namespace NanIndustryVR
                     rows++;
                 root = Prefab(name);
                 ui = Add<ToolSelectionUI>(root);
-                ui.initialShift = Vector3.zero;
 
                 var hint = Node(root.transform, "textHint");
                 var canvas = Canvas(hint.transform, "Canvas");
@@ -122,7 +121,7 @@ namespace NanIndustryVR
             internal void EmptyTool()
             {
                 var go = Node(root.transform, "empty tool");
-                Add<GrayTool>(go).toolName = "empty";
+                Add<GrayTool>(go);
                 var t = Add<T_Block>(go);
                 t.blockTag = T_Block.EMPTY_BLOCK_TAG;
                 go.SetActive(false);

@@ -29,7 +29,6 @@ namespace NanIndustryVR
                 UnityEngine.SceneManagement.SceneManager.RegisterScene("Bkgnd " + sky_name,
                     () => BuildBackgroundScene(sky_name));
             }
-            Resources.Register("[OVRCameraRig]", CameraRig());
             RegisterTextResources();
         }
 
@@ -255,13 +254,6 @@ namespace NanIndustryVR
             var rgb = h < 1 ? new Vector3(c, x, 0) : h < 2 ? new Vector3(x, c, 0) : h < 3 ? new Vector3(0, c, x)
                     : h < 4 ? new Vector3(0, x, c) : h < 5 ? new Vector3(x, 0, c) : new Vector3(c, 0, x);
             return new Color(rgb.x + m, rgb.y + m, rgb.z + m);
-        }
-
-        static Transform CameraRig()
-        {
-            var rig = Prefab("[OVRCameraRig]");
-            Add<Camera>(Node(rig, "CenterEyeAnchor", new Vector3(0, 1.6f, 0)));
-            return rig.transform;
         }
 
         /* ---------- sounds ---------- */
