@@ -235,9 +235,12 @@ public static class HostProgram
 
     static bool Usable(Selectable s, TextWriter output)
     {
-        if (s != null && !(s.IsActive() && s.IsInteractable()))
+        if (s == null)
+            return false;
+        bool usable = s.IsActive() && s.IsInteractable();
+        if (!usable)
             output.WriteLine("not usable: " + s.name);
-        return s != null && s.IsActive() && s.IsInteractable();
+        return usable;
     }
 
     static string Unquote(string s)
@@ -305,7 +308,7 @@ public static class HostProgram
             {
                 output.WriteLine("toolbox:");
                 foreach (GrayTool gt in open)
-                    output.WriteLine("  tool " + gt.name + (gt.toolName != null ? " \"" + gt.toolName + "\"" : "") +
+                    output.WriteLine("  " + gt.name + (gt.toolName != null ? " \"" + gt.toolName + "\"" : "") +
                         " at " + V(gt.transform.parent.TransformPoint(gt.tool_xyz)));
             }
         }
