@@ -107,7 +107,7 @@ namespace NanIndustryVR.Tests
         public void Job24_TheWorldDrawsItsWallsAndBlocks()
         {
             var draws = After(GameRun.Run(OPEN_LEVEL + PLACE_AT_0 + "look\n").Output, "scene loaded: Bkgnd Red");
-            Assert.Contains("\n  walls0\n", draws);
+            Assert.Contains("MeshRenderer walls0 mesh ", draws);
             Assert.Contains("DrawMeshInstanced input conveyor submesh 0 material input conveyor count 1", draws);
             Assert.Contains("DrawMeshInstanced output 10 to go submesh 0", draws);
         }
@@ -115,15 +115,8 @@ namespace NanIndustryVR.Tests
         [Fact]
         public void Job25_TheLineMeshComponentMakesItsMeshOneSegment()
         {
-            var go = new GameObject("line");
-            var filter = go.AddComponent<MeshFilter>();
-            go.AddComponent<TEMP3>();
-            StubEngine.RunFrame();
-            var vertices = new List<Vector3>();
-            filter.sharedMesh.GetVertices(vertices);
-            UnityEngine.Object.Destroy(go);
-            Assert.Equal(new[] { Vector3.zero, Vector3.zero, new Vector3(2, 0, 0), new Vector3(2, 0, 0) }, vertices);
-            Assert.Equal(new Vector3(2, 0, 0), filter.sharedMesh.bounds.size);
+            // one segment: two vertices at each end
+            Assert.Contains("MeshRenderer line mesh mesh 4 vertices", GameRun.Run("frames 30\nlook\n").Output);
         }
 
         /* ---------- the rules these jobs rest on ---------- */

@@ -1,5 +1,6 @@
 // Stand-in for Unity's Camera, Light and Graphics, written from the game's calls.
-// Nothing is drawn: each camera render and each draw adds one line to StubEngine.LastFrameDraws.
+// Nothing is drawn: each camera render, each mesh renderer it sees and each draw adds one line to
+// StubEngine.LastFrameDraws.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Rendering;
@@ -49,6 +50,13 @@ namespace UnityEngine
                 (targetTexture ? $" into texture {targetTexture.width}x{targetTexture.height}" : "") +
                 (command_buffers.Count > 0 ? $" with {command_buffers.Count} command buffer(s)" : "") +
                 (RenderSettings.skybox ? $" sky {RenderSettings.skybox.name}" : ""));
+            foreach (var root in StubEngine.RootObjects())
+                foreach (var r in root.GetComponentsInChildren<MeshRenderer>())
+                    if (r.enabled && r.gameObject.activeInHierarchy && (cullingMask & (1 << r.gameObject.layer)) != 0) {
+                        var mesh = r.GetComponent<MeshFilter>()?.sharedMesh;
+                        StubEngine.AddDraw($"MeshRenderer {r.name} mesh {(mesh ? mesh.vertexCount + " vertices" : "none")}" +
+                            $" materials {string.Join(", ", Array.ConvertAll(r.sharedMaterials, m => m ? m.name : "null"))}");
+                    }
             try {
                 onPreCull?.Invoke(this);
             } catch (Exception e) {

@@ -49,6 +49,9 @@ namespace UnityEngine
             if (CanWrite() && channel == 0) _uv = new List<Vector4>(uvs);
         }
 
+        /// <summary>As in Unity, readable even once the CPU copy went.</summary>
+        public int vertexCount { get { return _vertices.Count; } }
+
         public int subMeshCount {
             get { return _indices.Count; }
             set {
