@@ -32,7 +32,7 @@ public abstract class Block : BaseBlock {
 	}
 
 	/// <summary>
-	/// Eviscerators destroy any moving block in front of them.
+	/// Whether an eviscerator destroys the block when it is in front of it; every block can be.
 	/// </summary>
 	internal virtual bool CanBeDestroyed {
 		get {

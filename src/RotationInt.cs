@@ -16,9 +16,9 @@ public struct RotationInt
         bits = (byte)(rotation_byte ^ IDENTITY_BYTE);
     }
 
-    RotationInt(UnitVector3Int forward, UnitVector3Int right, UnitVector3Int up)
-        : this(forward.ToByte() * 8 + up.ToByte())
+    static RotationInt FromForwardUp(UnitVector3Int forward, UnitVector3Int up)
     {
+        return new RotationInt(forward.ToByte() * 8 + up.ToByte());
     }
 
     /// <summary>
@@ -26,7 +26,7 @@ public struct RotationInt
     /// perpendicular steps.
     /// </summary>
     public RotationInt(UnitVector3Int forward, UnitVector3Int right)
-        : this(forward, right, UnitVector3Int.Cross(forward, right))
+        : this(forward.ToByte() * 8 + UnitVector3Int.Cross(forward, right).ToByte())
     {
         if (!forward || !right || UnitVector3Int.Dot(forward, right) != 0)
             throw new System.ArgumentException("RotationInt needs two perpendicular steps");
@@ -83,9 +83,8 @@ public struct RotationInt
     {
         // the transposed matrix: its columns are the rows of r's
         Vector3Int x = r.right, y = r.up, z = r.forward;
-        return new RotationInt(UnitVector3Int.FromVector(new Vector3Int(x.z, y.z, z.z)),
-                               UnitVector3Int.FromVector(new Vector3Int(x.x, y.x, z.x)),
-                               UnitVector3Int.FromVector(new Vector3Int(x.y, y.y, z.y)));
+        return FromForwardUp(UnitVector3Int.FromVector(new Vector3Int(x.z, y.z, z.z)),
+                             UnitVector3Int.FromVector(new Vector3Int(x.y, y.y, z.y)));
     }
 
     public static Vector3Int operator *(RotationInt r, Vector3Int v)
@@ -100,7 +99,7 @@ public struct RotationInt
 
     public static RotationInt operator *(RotationInt a, RotationInt b)
     {
-        return new RotationInt(a * b.forward, a * b.right, a * b.up);
+        return FromForwardUp(a * b.forward, a * b.up);
     }
 
     public static implicit operator Quaternion(RotationInt r)

@@ -63,7 +63,7 @@ namespace NanIndustryVR
 			Material result;
 			if (!gray_cache.TryGetValue(mat, out result))
 			{
-				// Same brightness, no hue, and half as bright so the selected entry stands out.
+				// The colour's luminance without its hue, halved so the selected entry stands out.
 				var c = mat.color;
 				float l = (0.299f * c.r + 0.587f * c.g + 0.114f * c.b) * 0.5f;
 				result = new Material(mat);

@@ -22,31 +22,26 @@ public partial class Model {
 			.OrderBy(kv => kv.Key.x).ThenBy(kv => kv.Key.y).ThenBy(kv => kv.Key.z).ToList();
 		
 		var settings = geom.settings;
-		if(cells.Count > 0) {
-			settings.model_bounds_min = settings.model_bounds_max = cells[0].Key;
-			foreach(var kv in cells) {
-				settings.model_bounds_min = Vector3Int.Min(settings.model_bounds_min, kv.Key);
-				settings.model_bounds_max = Vector3Int.Max(settings.model_bounds_max, kv.Key);
-			}
-		}
+		GetBounds(b => true, out settings.model_bounds_min, out settings.model_bounds_max);
 		
 		/* walls, products, and copies of the other blocks */
+		T Copy<T>(BaseBlock b) where T : BaseBlock {
+			var copy = (T)b.Dup1();
+			copy.position = b.position;
+			copy.rotation = b.rotation;
+			return copy;
+		}
 		var products = new Dictionary<Vector3Int, BaseBlock>();
 		var by_pos = new Dictionary<Vector3Int, Block>();
 		var list = new List<Block>();
 		foreach(var kv in cells) {
 			var b = kv.Value;
-			if(b is Wall) {
-				var wall = (Wall)b.Dup1();
-				wall.position = kv.Key;
-				wall.rotation = b.rotation;
-				geom.AddWall(wall);
-			} else if(b is ProductBlock)
+			if(b is Wall)
+				geom.AddWall(Copy<Wall>(b));
+			else if(b is ProductBlock)
 				products.Add(kv.Key, b);
-			else if(b is Block && !(b is PusherExtensionBlock)) {
-				var b1 = (Block)b.Dup1();
-				b1.position = kv.Key;
-				b1.rotation = b.rotation;
+			else {
+				var b1 = Copy<Block>(b);
 				by_pos.Add(kv.Key, b1);
 				list.Add(b1);
 			}
@@ -54,10 +49,7 @@ public partial class Model {
 		
 		/* inputs and outputs */
 		ProductBlock CopyProduct(Vector3Int pos) {
-			var p = (ProductBlock)products[pos].Dup1();
-			p.position = pos;
-			p.rotation = products[pos].rotation;
-			return p;
+			return Copy<ProductBlock>(products[pos]);
 		}
 		var inputs = new List<FixedGeometrySettings.Input>();
 		var outputs = new List<FixedGeometrySettings.Output>();

@@ -158,25 +158,13 @@ public partial class Model {
 		else if(block is OutputNumberBlock output) output.output_index = extra;
 	}
 	
-	static Dictionary<int, RotationInt> rotations_by_byte;
-	
 	/// <summary>
-	/// The rotation whose ToByte() is the given byte, found among the 24 rotations made of two
-	/// perpendicular steps; an unknown byte gives the identity.
+	/// The rotation whose ToByte() is the given byte (RotationInt._quaternion holds one for each
+	/// of the 24); an unknown byte gives the identity.
 	/// </summary>
 	static RotationInt GetRotation(int rotation_byte) {
-		if(rotations_by_byte == null) {
-			var table = new Dictionary<int, RotationInt>();
-			foreach(var forward in UnitVector3Int.steps)
-				foreach(var right in UnitVector3Int.steps)
-					if(UnitVector3Int.Dot(forward, right) == 0) {
-						var rotation = new RotationInt(forward, right);
-						table[rotation.ToByte()] = rotation;
-					}
-			rotations_by_byte = table;
-		}
-		RotationInt result;
-		return rotations_by_byte.TryGetValue(rotation_byte, out result) ? result : RotationInt.identity;
+		var q = rotation_byte < RotationInt._quaternion.Length ? RotationInt._quaternion[rotation_byte] : null;
+		return q.HasValue ? RotationInt.RoundToInt(q.Value) : RotationInt.identity;
 	}
 	
 	/// <summary>
@@ -277,9 +265,8 @@ public partial class Model {
 		var xz_min = Vector3Int.Max(vmin, center - half);
 		var xz_max = Vector3Int.Min(vmax, center + half);
 		
-		var lo = xz_min; var hi = xz_max;
-		if(GetBounds(b => b.position.x >= lo.x && b.position.x <= hi.x &&
-		                  b.position.z >= lo.z && b.position.z <= hi.z, out var ymin, out var ymax)) {
+		if(GetBounds(b => b.position.x >= xz_min.x && b.position.x <= xz_max.x &&
+		                  b.position.z >= xz_min.z && b.position.z <= xz_max.z, out var ymin, out var ymax)) {
 			vmin.y = ymin.y;
 			vmax.y = ymax.y;
 		}

@@ -22,9 +22,10 @@ public class PanelStats : MonoBehaviour {
 	public void UpdateStats(Level.LevelFile level, int index, int value) {
 		string name = index == 0 ? "Cycles" : "Blocks";
 		var parts = (level.score_stats ?? "").Split(';');
-		var values = index < parts.Length ? parts[index].Split(',')
-			.Select(s => { int v; return int.TryParse(s.Trim(), out v) ? (int?)v : null; })
-			.Where(v => v != null).Select(v => (int)v).ToList() : new List<int>();
+		var values = new List<int>();
+		if(index < parts.Length)
+			foreach(var s in parts[index].Split(','))
+				if(int.TryParse(s, out var v)) values.Add(v);
 		
 		var sb = new StringBuilder();
 		sb.AppendFormat("<b>{0}</b>   you: {1}", name, value);

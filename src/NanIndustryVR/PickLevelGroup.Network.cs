@@ -123,8 +123,10 @@ public partial class PickLevelGroup {
 				// One line "codename:score_stats" per level with scores.
 				foreach(var line in (update.scores ?? "").Split('\n')) {
 					int colon = line.IndexOf(':');
+					if(colon <= 0) continue;
+					string codename = line.Substring(0, colon);
 					foreach(var level in store.levels)
-						if(colon > 0 && level.codename == line.Substring(0, colon))
+						if(level.codename == codename)
 							level.score_stats = line.Substring(colon + 1);
 				}
 				if(group && update.mod_levels != null && update.mod_levels.Length > 0 &&

@@ -1,4 +1,3 @@
-using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
@@ -16,11 +15,12 @@ public partial class PickLevelGroup : MonoBehaviour {
 	/// </summary>
 	public const string BUILTIN_LEVELS = "Levels";
 	
-	public LevelPlatformsBand levelPlatformsBand;
 	/// <summary>
 	/// From one category button to the next, in the canvas's units.
 	/// </summary>
-	public Vector3 buttonSpacing = new Vector3(0, -60, 0);
+	static readonly Vector3 BUTTON_SPACING = new Vector3(0, -60, 0);
+	
+	public LevelPlatformsBand levelPlatformsBand;
 	
 	static Level.Store store_cache;
 	// Static so that coming back to the Intro scene shows the category last picked.
@@ -91,7 +91,7 @@ public partial class PickLevelGroup : MonoBehaviour {
 		buttons = new List<Button>();
 		for(int i=0; i<categories.Count; i++) {
 			var btn = i == 0 ? template : Instantiate(template, template.transform.parent);
-			btn.transform.localPosition = template.transform.localPosition + i * buttonSpacing;
+			btn.transform.localPosition = template.transform.localPosition + i * BUTTON_SPACING;
 			string category = categories[i];
 			btn.name = category;
 			btn.GetComponentInChildren<Text>().text = category;

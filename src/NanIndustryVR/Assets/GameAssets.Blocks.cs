@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.UI;
 using ETouchpadHighlight = NanIndustryVR.CustomizeController.ETouchpadHighlight;
 
 namespace NanIndustryVR
@@ -43,7 +42,6 @@ namespace NanIndustryVR
         static void CreateMaterials(GamePrefabs p)
         {
             p.standardShader = Shader.Find("Standard");
-            standard_shader = p.standardShader;
             var line_shader = Shader.Find("Unlit/Color");
             var fade = new Color(1, 1, 1, 0.5f);
 

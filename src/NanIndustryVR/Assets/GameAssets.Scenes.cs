@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Rendering;
-using UnityEngine.UI;
 
 namespace NanIndustryVR
 {
@@ -100,6 +99,15 @@ namespace NanIndustryVR
                 roots.Add(go);
                 return go;
             }
+            // A world-space canvas at the player's left, turned to face the player.
+            GameObject LeftCanvas(string name, Vector3 position)
+            {
+                var go = Root(name, position, true);
+                go.AddComponent<Canvas>().renderMode = RenderMode.WorldSpace;
+                go.transform.localScale = Vector3.one * 0.001f;
+                go.transform.rotation = Quaternion.Euler(0, -30, 0);
+                return go;
+            }
             roots.Add(Object.Instantiate(prefabs.eventSystemPrefab).gameObject);
 
             var band_go = Root("level platforms band", new Vector3(0, 0.9f, 1.2f));
@@ -128,19 +136,13 @@ namespace NanIndustryVR
             band.nblocksStats = AddStats(stats, "Stats Blocks", new Vector3(130, 0, 0));
 
             // PickLevelGroup copies its first button once per category and wires the copies.
-            var categories = Root("level categories", new Vector3(-0.9f, 1.5f, 1.1f), true);
-            categories.AddComponent<Canvas>().renderMode = RenderMode.WorldSpace;
-            categories.transform.localScale = Vector3.one * 0.001f;
-            categories.transform.rotation = Quaternion.Euler(0, -30, 0);
+            var categories = LeftCanvas("level categories", new Vector3(-0.9f, 1.5f, 1.1f));
             var pick = categories.AddComponent<PickLevelGroup>();
             pick.levelPlatformsBand = band;
             AddButton(categories, "Category", Vector3.zero);
             band.pickLevelGroup = pick;
 
-            var new_level = Root("new level", new Vector3(-0.9f, 0.9f, 1.1f), true);
-            new_level.AddComponent<Canvas>().renderMode = RenderMode.WorldSpace;
-            new_level.transform.localScale = Vector3.one * 0.001f;
-            new_level.transform.rotation = Quaternion.Euler(0, -30, 0);
+            var new_level = LeftCanvas("new level", new Vector3(-0.9f, 0.9f, 1.1f));
             AddButton(new_level, "New Level Button", Vector3.zero).onClick.AddPersistentListener(band.MakeNewLevel);
 
             Root("controllers dialog", Vector3.zero).AddComponent<ControllersDialog>();

@@ -131,7 +131,7 @@ namespace NanIndustryVR
 
         static ToolSelectionUI CreatePlayerToolbox()
         {
-            var b = new ToolboxBuilder("tool selection", 7, PLAYER_BLOCKS.Length + 8);
+            var b = new ToolboxBuilder("tool selection", 7, PLAYER_BLOCKS.Length + 7);
             b.BlockTags(PLAYER_BLOCKS, true);
             b.Select();
             b.Command<CmdPlay>("play").speedItem = INITIAL_SPEED;

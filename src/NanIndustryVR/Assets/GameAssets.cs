@@ -34,23 +34,22 @@ namespace NanIndustryVR
 
         /// <summary>
         /// The game's text files under a Resources folder, embedded in the assembly, load as
-        /// TextAssets by their name without extension: ".../Resources/Levels.json" is "Levels".
+        /// TextAssets by their name without extension: the embedded
+        /// "Game.NanIndustryVR.Resources.Levels.json" is "Levels".
         /// </summary>
         static void RegisterTextResources()
         {
-            const string FOLDER = "Resources";
+            const string FOLDER = ".Resources.";
             var assembly = typeof(GameAssets).Assembly;
             foreach (var resource in assembly.GetManifestResourceNames())
             {
-                var normalized = resource.Replace('\\', '/').Replace('/', '.');
-                int start = normalized.LastIndexOf("." + FOLDER + ".");
-                start = start >= 0 ? start + FOLDER.Length + 2 : (normalized.StartsWith(FOLDER + ".") ? FOLDER.Length + 1 : -1);
-                int end = normalized.LastIndexOf('.');
-                if (start < 0 || end <= start)
+                int start = resource.LastIndexOf(FOLDER) + FOLDER.Length;
+                int end = resource.LastIndexOf('.');
+                if (start < FOLDER.Length || end <= start)
                     continue;
                 using (var stream = assembly.GetManifestResourceStream(resource))
                 using (var reader = new System.IO.StreamReader(stream))
-                    Resources.Register(normalized.Substring(start, end - start), new TextAsset(reader.ReadToEnd()));
+                    Resources.Register(resource.Substring(start, end - start), new TextAsset(reader.ReadToEnd()));
             }
         }
 
@@ -97,9 +96,9 @@ namespace NanIndustryVR
         /// <summary>
         /// A prefab root. It is parented before any script is added, so no script wakes up on it.
         /// </summary>
-        static GameObject Prefab(string name, bool ui = false)
+        static GameObject Prefab(string name)
         {
-            return Node(AssetsRoot(), name, ui);
+            return Node(AssetsRoot(), name);
         }
 
         static GameObject Node(Transform parent, string name, bool ui = false)
@@ -140,13 +139,9 @@ namespace NanIndustryVR
             return At(root, path).AddComponent<T>();
         }
 
-        static Shader standard_shader;
-
         static Material Mat(string name, Color color, Shader shader = null)
         {
-            if (standard_shader == null)
-                standard_shader = Shader.Find("Standard");
-            var mat = new Material(shader ?? standard_shader);
+            var mat = new Material(shader ?? Shader.Find("Standard"));
             mat.name = name;
             mat.color = color;
             return mat;
