@@ -69,28 +69,13 @@ namespace NanIndustryVR.Tests
         }
 
         [Fact]
-        public void Job18_FirstLevelHintsFollowTheConveyorsPlaced()
-        {
-            var run = GameRun.Run("frames 30\n" + OPEN_FIRST + "look\n" + Pick(P_CONVEYOR, true) + "frames 3\nlook\n" +
-                                  Place("0 0 -1") + "look\n" + Place("0 0 2", 90) + "look\n");
-            var looks = Looks(run);
-            Assert.Contains("tutorial 16(Clone)", looks[1]);
-            Assert.DoesNotContain("\"level editor\"", looks[2]);       // a built-in level has no editor
-            Assert.Contains("tutorial 7(Clone)", looks[3]);             // conveyor tool in hand: place the first
-            Assert.DoesNotContain("tutorial 16(Clone)", looks[3]);
-            Assert.Contains("tutorial 8(Clone)", looks[4]);             // then the second, turned
-            Assert.Contains("tutorial 9(Clone)", looks[5]);
-            Assert.DoesNotContain("tutorial 8(Clone)", looks[5]);
-        }
-
-        [Fact]
         public void Job19_NewLevelIsEditedSavedAndPlayedWithThePlayersOwnBlocks()
         {
             var run = GameRun.Run(NEW_LEVEL + "look\n" + Pick(WALL) + Place("0 0 0") + Place("0 0 1") + Place("0 0 0") +
                                   Pick(INPUT) + Place("1 0 0") + Pick(PRODUCT0) + Place("1 1 0") +
                                   Pick(OUTPUT) + Place("2 0 0") + Pick(CONVEYOR) + Place("3 0 0") +
                                   Pick(PLAY_LEVEL) + "frames 30\n" + Pick(P_CONVEYOR, true) + Place("0 0 2") +
-                                  Pick(P_LEVEL_EDITOR) + "frames 30\nlook\n" + Pick(PLAY_LEVEL) + "frames 30\nlook\n");
+                                  Pick(P_LEVEL_EDITOR) + "frames 120\nlook\n" + Pick(PLAY_LEVEL) + "frames 120\nlook\n");
             var looks = Looks(run);
             Assert.Contains("\nworld editor\n", looks[1]);
             Assert.Contains("\ntool selection\n", looks[2]);

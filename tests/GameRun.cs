@@ -31,11 +31,13 @@ namespace NanIndustryVR.Tests
             psi.Environment["NANINDUSTRY_WORKSHOP_URL"] = workshop_url ?? "";
             using (var p = Process.Start(psi))
             {
+                var stdout = p.StandardOutput.ReadToEndAsync();
                 var stderr = p.StandardError.ReadToEndAsync();
                 p.StandardInput.Write(script.Replace("\r", ""));
                 p.StandardInput.Close();
-                run.Output = p.StandardOutput.ReadToEnd() + stderr.Result;
-                p.WaitForExit();
+                if (!p.WaitForExit(300000))
+                    p.Kill(true);       // a game that hangs fails its test instead of the whole run
+                run.Output = stdout.Result + stderr.Result;
             }
             return run;
         }

@@ -1,6 +1,7 @@
 using System.IO;
 using System.Net.Http;
 using System.Text;
+using System.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -68,13 +69,14 @@ namespace NanIndustryVR.Tests
         }
 
         [Fact]
-        public void Job3_GazeAndTriggerSelectALevelShowingSlotsAndStatsAndTheBandScrolls()
+        public async Task Job3_GazeAndTriggerSelectALevelShowingSlotsAndStatsAndTheBandScrolls()
         {
             using (var server = new WorkshopServer())
             using (var http = new HttpClient())
             {
                 var score = "{\"codename\":\"C-CKWECZAUBSL\",\"ident\":\"aaaaaaaaaaaaaaaa\",\"ncycles\":16,\"nblocks\":3}";
-                Assert.StartsWith("OK:", http.PostAsync(server.Url + "score", new StringContent(score)).Result.Content.ReadAsStringAsync().Result);
+                var answer = await http.PostAsync(server.Url + "score", new StringContent(score));
+                Assert.StartsWith("OK:", await answer.Content.ReadAsStringAsync());
                 var wait = new StringBuilder();
                 for (int i = 0; i < 10; i++) wait.Append("frames 600\n");
                 var run = GameRun.Run(wait + PICK + "look\npad 1 1 0\nframes 30\npad 1 0 0\nframes 1\nlook\n" +
@@ -113,10 +115,12 @@ namespace NanIndustryVR.Tests
         public void Job18_TheTutorialLevelsShowTheirTexts()
         {
             // First Steps: its opening texts, then with the conveyor tool (picked from the toolbox) the
-            // hint to place the first conveyor, then the second one once the first is right
+            // hint to place the first conveyor, then the second one once the first is right, then the next
+            // once the second is placed turned
             var first = GameRun.Run("frames 10\n" + PICK + "click Save 1\nframes 120\nlook\ndown 1 touchpad\nframes 30\n" +
                 "ctrl 1 0.052 1.28 0.24\nframes 5\nup 1 touchpad\nframes 5\nlook\n" +
-                "ctrl 1 cell 0 0 -1\nframes 5\ndown 1 trigger\nframes 3\nup 1 trigger\nframes 10\nlook\n");
+                "ctrl 1 cell 0 0 -1\nframes 5\ndown 1 trigger\nframes 3\nup 1 trigger\nframes 10\nlook\n" +
+                "ctrl 1 cell 0 0 2 0 90 0\nframes 5\ndown 1 trigger\nframes 3\nup 1 trigger\nframes 10\nlook\n");
             var second = GameRun.Run("frames 10\n" + PICK_SECOND + "click Save 1\nframes 120\nlook\n");
             var looks = Looks(first);
             Assert.Contains("tutorial 0(Clone)", looks[1]);
@@ -125,6 +129,8 @@ namespace NanIndustryVR.Tests
             Assert.Contains("tutorial 7(Clone)", looks[2]);
             Assert.DoesNotContain("tutorial 0(Clone)", looks[2]);
             Assert.Contains("tutorial 8(Clone)", looks[3]);
+            Assert.Contains("tutorial 9(Clone)", looks[4]);
+            Assert.DoesNotContain("tutorial 8(Clone)", looks[4]);
             Assert.Contains("tutorial 10(Clone)", second.Output);
             Assert.Contains("tutorial 18(Clone)", second.Output);
             Assert.DoesNotContain("tutorial 0(Clone)", second.Output);

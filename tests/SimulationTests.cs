@@ -260,7 +260,7 @@ namespace NanIndustryVR.Tests
         public void TheFactoryRunsAtSpeedPausesRewindsAndStops()
         {
             var run = GameRun.Run(BuildFirstLevel() + Tool("0.358 1.2 0.279") +   // play, then:
-                Speed(3, 2) + "frames 300\nlook\n" +                  // fast
+                Speed(3, 2) + "frames 450\nlook\n" +                  // fast: some 30 of the 42 cycles
                 Speed(1, 3) + "look\nframes 100\nlook\n" +           // pause
                 Speed(0, 1) + "frames 150\nlook\n" +                  // rewind
                 Speed(5, 0) + "frames 200\nlook\n");                  // stop
@@ -281,7 +281,7 @@ namespace NanIndustryVR.Tests
         {
             // the input rate tool: the hand 3 cm lower picks the next number, 5; then play, faster
             var run = GameRun.Run(BuildFirstLevel() + Tool("0.043 1.12 0.271").Replace("up 1", "ctrl 1 0.043 1.09 0.271\n" +
-                "frames 10\nup 1") + Tool("0.358 1.2 0.279") + Speed(4, 2) + "frames 1500\n");
+                "frames 10\nup 1") + Tool("0.358 1.2 0.279") + Speed(4, 2) + "frames 3000\n");
             var solution = run.ReadFile("Solutions/C-CKWECZAUBSL.s1.jsl");
             Assert.Contains("\"min_input_steps\":5", solution);
             // ten products, one every 5 cycles from cycle 1, each delivered 5 cycles later (42 at 4)

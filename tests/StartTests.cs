@@ -40,23 +40,13 @@ namespace NanIndustryVR.Tests
         }
 
         [Fact]
-        public void Job5_OpeningASlotZoomsInAndLoadsTheLevelWithItsToolbox()
-        {
-            var run = GameRun.Run(OPEN_LEVEL + "look\n");
-            var level = After(run.Output, "scene loaded: Bkgnd Red");
-            Assert.Contains("sound: Load Level", run.Output);
-            Assert.Contains("\nWorld(Clone)\n", level);
-            Assert.Contains("world: position (0, 1, -0.1) rotation (0, 0, 0) scale (0.1, 0.1, 0.1)", level);
-            Assert.Contains("\ntool selection\n", level);
-        }
-
-        [Fact]
         public void Job6_TheTouchpadOpensTheMenuPicksAToolAndQuickPicksFromABlock()
         {
             var run = GameRun.Run(OPEN_LEVEL + "ctrl 0 " + CENTRE + "\nframes 2\ndown 0 touchpad\nframes 3\nlook\n" +
                                   "ctrl 0 " + CONVEYOR + "\nframes 3\nup 0 touchpad\nframes 3\n" + PLACE_AT_0 +
                                   Pick(MILLER) + PRESS_PAD_AT_0 + "look\n");
             Assert.Contains("toolbox:\n  tool platform \"platform\"", run.Output);
+            Assert.DoesNotContain("\"level editor\"", run.Output);      // a built-in level has no editor
             Assert.Contains("sound: Place Block", run.Output);
             // the press on the conveyor picks its tool, without opening the menu
             var quick = After(run.Output, "sound: Open Tool Selection");

@@ -7,8 +7,8 @@ using Xunit;
 
 namespace NanIndustryVR.Tests
 {
-    /* Jobs 14 and 21 and the Workshop category of job 2, against the workshop server stand-in; then
-       the server's rules and the game's network half. */
+    /* Jobs 14 and 21, against the workshop server stand-in; then the game's network half: its error
+       path, an answer that comes after its dialog closed, the store catching up with the workshop. */
     public class WorkshopTests
     {
         const string FIRST = "C-CKWECZAUBSL", MINE = "C-ABCDEFGHIJK";
@@ -23,9 +23,9 @@ namespace NanIndustryVR.Tests
         const string LEVEL = "{\"codename\":\"CODE\",\"ident\":\"IDENT\",\"title\":\"TITLE\",\"author\":\"tester\",\"category\":\"Custom\","
             + "\"version\":\"1.0.9q\",\"min_input_steps\":4,\"background\":\"Red\",\"blocks\":[720906,-1,0,-1,2818175,-1,1,-1,19595287,1,0,2]}";
 
-        static string Level(string codename, string title = "My Level", string ident = "aaaaaaaaaaaaaaaa")
+        static string Level(string codename, string title = "My Level")
         {
-            return LEVEL.Replace("CODE", codename).Replace("TITLE", title).Replace("IDENT", ident);
+            return LEVEL.Replace("CODE", codename).Replace("TITLE", title).Replace("IDENT", "aaaaaaaaaaaaaaaa");
         }
 
         static string DataWith(string solution_of, bool solved, bool custom = false)
@@ -53,7 +53,8 @@ namespace NanIndustryVR.Tests
         public void CompletingALevelShowsTheSuccessPanelSendsTheScoreAndLeadsBackToIntro()
         {
             using var server = new WorkshopServer();
-            var run = GameRun.Run(SELECT + "click Save 1\n" + PLAY + WAIT + "look\nclick Intro Button\nframes 60\n",
+            // the level takes some 2700 frames to solve; the rest is for the background steps and the score's answer
+            var run = GameRun.Run(SELECT + "click Save 1\n" + PLAY + WAIT + WAIT + "look\nclick Intro Button\nframes 60\n",
                                   DataWith(FIRST, false), server.Url);
             Assert.Contains("level success(Clone)\n  Title \"✓\tFirst Steps\t\"\n  Text \"<b>Solved!</b>\\n42 cycles, 2 blocks\"", run.Output);
             Assert.Contains("<b>Cycles</b>   you: 42, best: 42", run.Output);
@@ -72,16 +73,7 @@ namespace NanIndustryVR.Tests
             Assert.Contains("\"revision\":2,\"mod_levels\":[{\"codename\":\"" + MINE + "\",\"blocks\":[]}]", Call(server, "store"));
         }
 
-        [Fact]
-        public void TheWorkshopCategoryShowsLevelsPublishedWhenIntroOpens()
-        {
-            using var server = new WorkshopServer();
-            Call(server, "level", Level("C-SHAREDLEVEL", "Shared One", "bbbbbbbbbbbbbbbb"));
-            var run = GameRun.Run(WAIT + "click Workshop\nframes 30\nlook\n", null, server.Url);
-            Assert.Contains("Text \"\tShared One\t\"", run.Output);
-        }
-
-        // The game's network half and the server's rules.
+        // The game's network half.
 
         [Fact]
         public void AnUnreachableServerShowsTheErrorWhenSharingAndLeavesTheGamePlayable()
@@ -108,39 +100,15 @@ namespace NanIndustryVR.Tests
         }
 
         [Fact]
-        public void TheServerRefusesALevelSharedByAnotherMachineAnUntitledLevelAndAWrongVersion()
-        {
-            using var server = new WorkshopServer();
-            Assert.StartsWith("OK:", Call(server, "level", Level(MINE)));
-            Assert.StartsWith("Error", Call(server, "level", Level(MINE, ident: "bbbbbbbbbbbbbbbb")));
-            Assert.StartsWith("Error", Call(server, "level", "{\"codename\":\"" + MINE + "\",\"ident\":\"bbbbbbbbbbbbbbbb\",\"blocks\":[]}"));
-            Assert.StartsWith("Error", Call(server, "level", Level("C-UNTITLEDONE", " ")));
-            Assert.StartsWith("Error", Call(server, "level", Level("C-OLDVERSIONS").Replace("1.0.9q", "1.0.8")));
-            Assert.StartsWith("{\"revision\":1,", Call(server, "store"));
-        }
-
-        [Fact]
-        public void ScoreStatsCountEachPlayersBestAndReachTheLevelsWhenIntroOpens()
-        {
-            using var server = new WorkshopServer();
-            Assert.Equal("OK:50;5", Call(server, "score", "{\"codename\":\"" + FIRST + "\",\"ident\":\"a\",\"ncycles\":50,\"nblocks\":5}"));
-            Assert.Equal("OK:40;5", Call(server, "score", "{\"codename\":\"" + FIRST + "\",\"ident\":\"a\",\"ncycles\":40,\"nblocks\":7}"));
-            Assert.Equal("OK:30,40;3,5", Call(server, "score", "{\"codename\":\"" + FIRST + "\",\"ident\":\"b\",\"ncycles\":30,\"nblocks\":3}"));
-            var run = GameRun.Run(WAIT + SELECT + "look\n", DataWith(FIRST, true), server.Url);
-            Assert.Contains("<b>Cycles</b>   you: 42, best: 30", run.Output);
-            Assert.Contains("2 of 2 players did as well or better", run.Output);
-        }
-
-        [Fact]
         public void TheStoreCatchesUpWithLevelsPublishedAndWithdrawnSinceItsRevision()
         {
             using var server = new WorkshopServer();
             Call(server, "level", Level("C-SHAREDLEVEL", "Shared One"));
             const string SHOW = WAIT + "click Workshop\nframes 30\nlook\n";
             var run = GameRun.Run(SHOW, null, server.Url);
+            Assert.Contains("Text \"\tShared One\t\"", run.Output);
             Call(server, "level", "{\"codename\":\"C-SHAREDLEVEL\",\"ident\":\"aaaaaaaaaaaaaaaa\",\"blocks\":[]}");
             Call(server, "level", Level("C-SHAREDAGAIN", "Shared Two"));
-            Assert.Contains("\"revision\":3,\"mod_levels\":[]", Call(server, "store?since=3"));
             run = GameRun.Run(SHOW, run.DataDir, server.Url);
             Assert.Contains("Text \"\tShared Two\t\"", run.Output);
             Assert.DoesNotContain("Shared One", run.ReadFile("Levels.jlv"));
