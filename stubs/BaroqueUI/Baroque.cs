@@ -19,7 +19,6 @@ namespace BaroqueUI
             rig = new GameObject("BaroqueUI");
             Object.DontDestroyOnLoad(rig);
             var head_go = new GameObject("Head");
-            head_go.tag = "MainCamera";
             head_go.transform.SetParent(rig.transform, false);
             head_go.transform.localPosition = new Vector3(0, 1.6f, 0);
             head_go.AddComponent<Camera>();

@@ -7,7 +7,7 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3 }
+    public enum LightType { Directional = 1, Point = 2 }
 
     public partial class Camera : Behaviour
     {
@@ -22,14 +22,6 @@ namespace UnityEngine
         public RenderTexture targetTexture { get; set; }
         public int cullingMask { get; set; } = -1;
 
-        /// <summary>The first enabled camera tagged "MainCamera" (the head's).</summary>
-        public static Camera main {
-            get {
-                foreach (var c in cameras)
-                    if (c && c.isActiveAndEnabled && c.gameObject.tag == "MainCamera") return c;
-                return null;
-            }
-        }
         internal static Camera[] Enabled()
         {
             cameras.RemoveAll(c => !c);
@@ -78,20 +70,14 @@ namespace UnityEngine
     public static partial class Graphics
     {
         public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, Matrix4x4[] matrices,
-            int count, MaterialPropertyBlock properties = null, ShadowCastingMode castShadows = ShadowCastingMode.On,
-            bool receiveShadows = true, int layer = 0, Camera camera = null)
+            int count, MaterialPropertyBlock properties, ShadowCastingMode castShadows, bool receiveShadows, int layer,
+            Camera camera)
         {
             if (count < 0 || count > 1023 || count > matrices.Length)
                 throw new ArgumentOutOfRangeException(nameof(count), "Count must be in the range of 0 to 1023.");
             var first = count > 0 ? (Vector3)matrices[0].GetColumn(3) : Vector3.zero;
             StubEngine.AddDraw($"DrawMeshInstanced {Name(mesh)} submesh {submeshIndex} material {Name(material)} count {count}" +
                 $" first at {first} layer {layer}" + (camera ? $" camera {camera.name}" : ""));
-        }
-        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera = null,
-            int submeshIndex = 0)
-        {
-            StubEngine.AddDraw($"DrawMesh {Name(mesh)} submesh {submeshIndex} material {Name(material)} at {(Vector3)matrix.GetColumn(3)} layer {layer}" +
-                (camera ? $" camera {camera.name}" : ""));
         }
 
         static string Name(Object o) { return o ? o.name : "null"; }

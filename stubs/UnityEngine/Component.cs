@@ -14,13 +14,9 @@ namespace UnityEngine
         public override string name { get { return go != null ? go.name : base.name; } set { if (go != null) go.name = value; else base.name = value; } }
 
         public T GetComponent<T>() { return go.GetComponent<T>(); }
-        public Component GetComponent(Type type) { return go.GetComponent(type); }
-        public T GetComponentInChildren<T>() { return go.GetComponentInChildren<T>(false); }
-        public T GetComponentInChildren<T>(bool includeInactive) { return go.GetComponentInChildren<T>(includeInactive); }
-        public T[] GetComponentsInChildren<T>() { return go.GetComponentsInChildren<T>(false); }
-        public T[] GetComponentsInChildren<T>(bool includeInactive) { return go.GetComponentsInChildren<T>(includeInactive); }
-        public T GetComponentInParent<T>() { return go.GetComponentInParent<T>(false); }
-        public T GetComponentInParent<T>(bool includeInactive) { return go.GetComponentInParent<T>(includeInactive); }
+        public T GetComponentInChildren<T>() { return go.GetComponentInChildren<T>(); }
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false) { return go.GetComponentsInChildren<T>(includeInactive); }
+        public T GetComponentInParent<T>() { return go.GetComponentInParent<T>(); }
 
         // engine hooks
         internal virtual void OnBecameActive() { }
@@ -78,7 +74,7 @@ namespace UnityEngine
 
     public partial class MonoBehaviour : Behaviour
     {
-        [NonSerialized] internal bool awoken, started, start_pending;
+        [NonSerialized] internal bool awoken, started;
         [NonSerialized] internal readonly List<Coroutine> coroutines = new List<Coroutine>();
 
         internal override void OnBecameActive()
@@ -131,10 +127,9 @@ namespace UnityEngine
 
     public partial class ScriptableObject : Object
     {
-        public static T CreateInstance<T>() where T : ScriptableObject { return (T)CreateInstance(typeof(T)); }
-        public static ScriptableObject CreateInstance(Type type)
+        public static T CreateInstance<T>() where T : ScriptableObject
         {
-            var so = (ScriptableObject)Activator.CreateInstance(type, true);
+            var so = (T)Activator.CreateInstance(typeof(T), true);
             StubEngine.SendMessage(so, "Awake");
             StubEngine.SendMessage(so, "OnEnable");
             return so;

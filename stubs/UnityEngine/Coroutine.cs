@@ -1,22 +1,19 @@
-// Stand-in for Unity's coroutines (Coroutine, YieldInstruction, WaitForSeconds, WaitForEndOfFrame,
-// WaitForFixedUpdate, nested enumerators), written from the game's calls.
+// Stand-in for Unity's coroutines (Coroutine, WaitForSeconds, WaitForFixedUpdate, nested enumerators),
+// written from the game's calls.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public partial class YieldInstruction { }
-
-    public sealed partial class WaitForSeconds : YieldInstruction
+    public sealed partial class WaitForSeconds
     {
         internal readonly float seconds;
         public WaitForSeconds(float seconds) { this.seconds = seconds; }
     }
-    public sealed partial class WaitForEndOfFrame : YieldInstruction { }
-    public sealed partial class WaitForFixedUpdate : YieldInstruction { }
+    public sealed partial class WaitForFixedUpdate { }
 
-    public sealed partial class Coroutine : YieldInstruction
+    public sealed partial class Coroutine
     {
         static readonly List<Coroutine> running = new List<Coroutine>();
 
@@ -27,7 +24,6 @@ namespace UnityEngine
         int wait_phase;          // phase in which it resumes
         int wait_frame;          // not before this frame
         float wait_time = float.NegativeInfinity;
-        Coroutine wait_co;
 
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
@@ -78,43 +74,18 @@ namespace UnityEngine
             owner?.coroutines.Remove(this);
         }
 
+        /// <summary>WaitForFixedUpdate resumes in the next frame's physics step; WaitForSeconds, null and
+        /// anything else after the next frame's Updates (WaitForSeconds once its time has come).</summary>
         void SetWait(object y)
         {
-            wait_co = null;
-            wait_time = float.NegativeInfinity;
-            int phase = StubEngine.phase;
-            int frame = Time.frameCount;
-            switch (y) {
-                case WaitForEndOfFrame _:
-                    wait_phase = StubEngine.PHASE_END;
-                    wait_frame = phase == StubEngine.PHASE_END || phase == 0 ? frame + 1 : frame;
-                    break;
-                case WaitForFixedUpdate _:
-                    wait_phase = StubEngine.PHASE_FIXED;
-                    wait_frame = frame + 1;
-                    break;
-                case WaitForSeconds w:
-                    wait_phase = StubEngine.PHASE_UPDATE;
-                    wait_frame = frame + 1;
-                    wait_time = Time.time + w.seconds;
-                    break;
-                case Coroutine co:
-                    wait_phase = StubEngine.PHASE_UPDATE;
-                    wait_frame = frame + 1;
-                    wait_co = co;
-                    break;
-                default:   // null and anything else: next frame
-                    wait_phase = StubEngine.PHASE_UPDATE;
-                    wait_frame = frame + 1;
-                    break;
-            }
+            wait_phase = y is WaitForFixedUpdate ? StubEngine.PHASE_FIXED : StubEngine.PHASE_UPDATE;
+            wait_frame = Time.frameCount + 1;
+            wait_time = y is WaitForSeconds w ? Time.time + w.seconds : float.NegativeInfinity;
         }
 
         bool Ready(int phase)
         {
-            if (done || wait_phase != phase || Time.frameCount < wait_frame) return false;
-            if (wait_co != null && !wait_co.done) return false;
-            return Time.time >= wait_time;
+            return !done && wait_phase == phase && Time.frameCount >= wait_frame && Time.time >= wait_time;
         }
 
         internal static void ResumeAll(int phase)

@@ -1,11 +1,11 @@
-// Stand-in for Unity's Debug and Application (log, persistentDataPath, quit), written from the game's calls.
+// Stand-in for Unity's Debug and Application (log, persistentDataPath), written from the game's calls.
 // Log lines go to standard output and raise Application.logMessageReceivedThreaded.
 using System;
 using System.IO;
 
 namespace UnityEngine
 {
-    public enum LogType { Error = 0, Assert = 1, Warning = 2, Log = 3, Exception = 4 }
+    public enum LogType { Error = 0, Warning = 2, Log = 3, Exception = 4 }
 
     public static partial class Debug
     {
@@ -58,8 +58,5 @@ namespace UnityEngine
                 return p;
             }
         }
-
-        /// <summary>Asks the host to end; the host then calls StubEngine.Quit.</summary>
-        public static void Quit() { StubEngine.QuitRequested = true; }
     }
 }

@@ -6,22 +6,17 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public sealed partial class GUILayoutOption { }
-
     public static partial class GUILayout
     {
         internal static string pending_click;
-        static bool in_frame;
         static List<string> shown = new List<string>(), previous = new List<string>();
 
         internal static void BeginFrame()
         {
-            in_frame = true;
             shown = new List<string>();
         }
         internal static void EndFrame()
         {
-            in_frame = false;
             previous = shown;
             pending_click = null;
         }
@@ -38,12 +33,12 @@ namespace UnityEngine
             }
         }
 
-        public static void Label(string text, params GUILayoutOption[] options) { Show("label", text); }
-        public static string TextArea(string text, params GUILayoutOption[] options) { Show("text", text); return text; }
-        public static bool Button(string text, params GUILayoutOption[] options)
+        public static void Label(string text) { Show("label", text); }
+        public static string TextArea(string text) { Show("text", text); return text; }
+        public static bool Button(string text)
         {
             Show("button", text);
-            if (in_frame && pending_click != null && pending_click == text) {
+            if (pending_click == text) {
                 pending_click = null;
                 return true;
             }

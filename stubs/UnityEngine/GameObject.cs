@@ -12,10 +12,9 @@ namespace UnityEngine
         [NonSerialized] internal bool live_active;     // activeInHierarchy as last announced to the components
         [NonSerialized] internal bool keep_on_load;
         public int layer { get; set; }
-        public string tag { get; set; } = "Untagged";
 
         public GameObject() : this("New Game Object") { }
-        public GameObject(string name) : this(name, false, false)
+        public GameObject(string name) : this(name, false)
         {
             StubEngine.RegisterRoot(this);
             UpdateActiveState();
@@ -25,7 +24,7 @@ namespace UnityEngine
             foreach (var t in components)
                 AddComponent(t);
         }
-        internal GameObject(string name, bool rect, bool clone)
+        internal GameObject(string name, bool rect)
         {
             this.name = name;
             transform_ = rect ? new RectTransform() : new Transform();
@@ -34,7 +33,6 @@ namespace UnityEngine
         }
 
         public Transform transform => transform_;
-        public GameObject gameObject => this;
         public bool activeSelf => activeSelf_;
         public bool activeInHierarchy {
             get {
@@ -100,26 +98,21 @@ namespace UnityEngine
             return null;
         }
 
-        public T GetComponentInChildren<T>() { return GetComponentInChildren<T>(false); }
-        public T GetComponentInChildren<T>(bool includeInactive)
-        {
-            return (T)(object)GetComponentInChildren(typeof(T), includeInactive);
-        }
-        // The searched object itself always counts, and a child counts when it is active itself or
-        // includeInactive is set (the game reads prefabs kept under an inactive parent this way).
-        public Component GetComponentInChildren(Type type, bool includeInactive = false)
+        public T GetComponentInChildren<T>() { return (T)(object)GetComponentInChildren(typeof(T)); }
+        // The searched object itself always counts, and a child counts when it is active itself
+        // (the game reads prefabs kept under an inactive parent this way).
+        Component GetComponentInChildren(Type type)
         {
             var c = GetComponent(type);
             if (c != null) return c;
             foreach (var child in transform_.children) {
-                if (!includeInactive && !child.go.activeSelf_) continue;
-                c = child.go.GetComponentInChildren(type, includeInactive);
+                if (!child.go.activeSelf_) continue;
+                c = child.go.GetComponentInChildren(type);
                 if (c != null) return c;
             }
             return null;
         }
-        public T[] GetComponentsInChildren<T>() { return GetComponentsInChildren<T>(false); }
-        public T[] GetComponentsInChildren<T>(bool includeInactive)
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
             var list = new List<T>();
             CollectInChildren(list, includeInactive);
@@ -134,8 +127,7 @@ namespace UnityEngine
                     child.go.CollectInChildren(list, includeInactive);
         }
 
-        public T GetComponentInParent<T>() { return GetComponentInParent<T>(false); }
-        public T GetComponentInParent<T>(bool includeInactive)
+        public T GetComponentInParent<T>()
         {
             for (Transform t = transform_; t != null; t = t.parent_) {
                 var c = t.go.GetComponent(typeof(T));

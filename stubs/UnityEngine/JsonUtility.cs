@@ -42,25 +42,13 @@ namespace UnityEngine
             if (obj == null) return "";
             return JsonSerializer.Serialize(obj, obj.GetType(), options);
         }
-        public static T FromJson<T>(string json) { return (T)FromJson(json, typeof(T)); }
-        public static object FromJson(string json, Type type)
+        public static T FromJson<T>(string json)
         {
-            if (string.IsNullOrWhiteSpace(json)) return null;
+            if (string.IsNullOrWhiteSpace(json)) return default;
             try {
-                return JsonSerializer.Deserialize(json, type, options);
+                return JsonSerializer.Deserialize<T>(json, options);
             } catch (JsonException e) {
                 throw new ArgumentException("JSON parse error: " + e.Message, e);
-            }
-        }
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
-        {
-            var fresh = FromJson(json, objectToOverwrite.GetType());
-            if (fresh == null) return;
-            using (var doc = JsonDocument.Parse(json)) {
-                for (Type t = objectToOverwrite.GetType(); t != null && t != typeof(object); t = t.BaseType)
-                    foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                        if (doc.RootElement.TryGetProperty(f.Name, out _))
-                            f.SetValue(objectToOverwrite, f.GetValue(fresh));
             }
         }
     }

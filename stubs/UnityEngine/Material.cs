@@ -22,16 +22,21 @@ namespace UnityEngine
 
     public partial class Material : Object
     {
-        Shader _shader;
         Dictionary<string, Color> colors = new Dictionary<string, Color>();
         Dictionary<string, Texture> textures = new Dictionary<string, Texture>();
-        int _render_queue = -1;
 
-        public Material(Shader shader) { _shader = shader; name = shader ? shader.name : ""; }
-        public Material(Material source) { CopyPropertiesFromMaterial(source); name = source.name; }
+        public Material(Shader shader) { this.shader = shader; name = shader ? shader.name : ""; }
+        public Material(Material source)
+        {
+            shader = source.shader;
+            colors = new Dictionary<string, Color>(source.colors);
+            textures = new Dictionary<string, Texture>(source.textures);
+            renderQueue = source.renderQueue;
+            name = source.name;
+        }
 
-        public Shader shader { get { return _shader; } set { _shader = value; } }
-        public int renderQueue { get { return _render_queue < 0 ? 2000 : _render_queue; } set { _render_queue = value; } }
+        public Shader shader { get; }
+        public int renderQueue { get; set; }
         public Color color { get { return GetColor("_Color"); } set { SetColor("_Color", value); } }
         public Texture mainTexture { get { return GetTexture("_MainTex"); } set { SetTexture("_MainTex", value); } }
 
@@ -39,14 +44,6 @@ namespace UnityEngine
         public Color GetColor(string name) { return colors.TryGetValue(name, out var c) ? c : (name == "_Color" ? Color.white : new Color(0, 0, 0, 0)); }
         public void SetTexture(string name, Texture value) { textures[name] = value; }
         public Texture GetTexture(string name) { return textures.TryGetValue(name, out var t) && t ? t : null; }
-
-        void CopyPropertiesFromMaterial(Material source)
-        {
-            _shader = source._shader;
-            colors = new Dictionary<string, Color>(source.colors);
-            textures = new Dictionary<string, Texture>(source.textures);
-            _render_queue = source._render_queue;
-        }
 
         internal override Object CloneAsset()
         {
@@ -56,7 +53,7 @@ namespace UnityEngine
         }
     }
 
-    public enum TextureFormat { RGB24 = 3, RGBA32 = 4 }
+    public enum TextureFormat { RGB24 = 3 }
     public enum RenderTextureFormat { ARGB32 = 0 }
 
     public partial class Texture : Object
@@ -68,45 +65,44 @@ namespace UnityEngine
 
     public sealed partial class Texture2D : Texture
     {
-        Rgba[] pixels;
-        public TextureFormat format { get; private set; }
+        Rgb[] pixels;
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
-            _width = width; _height = height; format = textureFormat;
-            pixels = new Rgba[width * height];
+            _width = width; _height = height;
+            pixels = new Rgb[width * height];
         }
 
         public void Apply() { }
 
         /// <summary>Copies from RenderTexture.active (blank where nothing was drawn).</summary>
-        public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
+        public void ReadPixels(Rect source, int destX, int destY)
         {
             var rt = RenderTexture.active;
             for (int y = 0; y < (int)source.height; y++)
                 for (int x = 0; x < (int)source.width; x++) {
                     int sx = (int)source.x + x, sy = (int)source.y + y, dx = destX + x, dy = destY + y;
                     if (dx < 0 || dy < 0 || dx >= _width || dy >= _height) continue;
-                    pixels[dy * _width + dx] = rt != null ? rt.Pixel(sx, sy) : new Rgba(0, 0, 0, 255);
+                    pixels[dy * _width + dx] = rt != null ? rt.Pixel(sx, sy) : default;
                 }
         }
 
-        internal byte[] EncodePng() { return PngCodec.Encode(_width, _height, pixels, format != TextureFormat.RGB24); }
+        internal byte[] EncodePng() { return PngCodec.Encode(_width, _height, pixels); }
     }
 
     public partial class RenderTexture : Texture
     {
         public static RenderTexture active { get; set; }
-        internal Rgba[] pixels;
+        internal Rgb[] pixels;
 
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
         {
             _width = width; _height = height;
-            pixels = new Rgba[width * height];
+            pixels = new Rgb[width * height];
         }
-        internal Rgba Pixel(int x, int y)
+        internal Rgb Pixel(int x, int y)
         {
-            if (x < 0 || y < 0 || x >= _width || y >= _height) return new Rgba(0, 0, 0, 255);
+            if (x < 0 || y < 0 || x >= _width || y >= _height) return default;
             return pixels[y * _width + x];
         }
     }
@@ -116,14 +112,13 @@ namespace UnityEngine
         public static byte[] EncodeToPNG(this Texture2D tex) { return tex.EncodePng(); }
     }
 
-    /// <summary>One 8-bit RGBA pixel.</summary>
-    partial struct Rgba
+    /// <summary>One 8-bit RGB pixel.</summary>
+    partial struct Rgb
     {
-        public byte r, g, b, a;
-        public Rgba(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; }
+        public byte r, g, b;
     }
 
-    /// <summary>Writes plain 8-bit RGB/RGBA PNG files (zlib through System.IO.Compression).</summary>
+    /// <summary>Writes plain 8-bit RGB PNG files (zlib through System.IO.Compression).</summary>
     static partial class PngCodec
     {
         static uint[] crc_table;
@@ -159,9 +154,8 @@ namespace UnityEngine
             WriteBE(s, Crc(t, data));
         }
 
-        internal static byte[] Encode(int width, int height, Rgba[] pixels, bool alpha)
+        internal static byte[] Encode(int width, int height, Rgb[] pixels)
         {
-            int bpp = alpha ? 4 : 3;
             var raw = new MemoryStream();
             // PNG rows go top to bottom; Unity textures start at the bottom row
             for (int y = height - 1; y >= 0; y--) {
@@ -169,7 +163,6 @@ namespace UnityEngine
                 for (int x = 0; x < width; x++) {
                     var p = pixels[y * width + x];
                     raw.WriteByte(p.r); raw.WriteByte(p.g); raw.WriteByte(p.b);
-                    if (alpha) raw.WriteByte(p.a);
                 }
             }
             var z = new MemoryStream();
@@ -181,7 +174,7 @@ namespace UnityEngine
             png.Write(new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A }, 0, 8);
             var ihdr = new MemoryStream();
             WriteBE(ihdr, (uint)width); WriteBE(ihdr, (uint)height);
-            ihdr.WriteByte(8); ihdr.WriteByte((byte)(alpha ? 6 : 2)); ihdr.WriteByte(0); ihdr.WriteByte(0); ihdr.WriteByte(0);
+            ihdr.WriteByte(8); ihdr.WriteByte(2); ihdr.WriteByte(0); ihdr.WriteByte(0); ihdr.WriteByte(0);
             Chunk(png, "IHDR", ihdr.ToArray());
             Chunk(png, "IDAT", z.ToArray());
             Chunk(png, "IEND", new byte[0]);

@@ -1,11 +1,11 @@
-// Stand-in for Unity's Mesh (vertices, normals, uvs and submesh indices, bounds, UploadMeshData),
+// Stand-in for Unity's Mesh (vertices, normals, uvs and submesh indices, UploadMeshData),
 // written from the game's calls.
 using System;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
+    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3 }
 
     public sealed partial class Mesh : Object
     {
@@ -14,7 +14,6 @@ namespace UnityEngine
         List<Vector4> _uv = new List<Vector4>();
         List<int[]> _indices = new List<int[]> { new int[0] };
         List<MeshTopology> _topologies = new List<MeshTopology> { MeshTopology.Triangles };
-        Bounds _bounds;
         bool _readable = true;
 
         public Mesh() { }
@@ -76,33 +75,23 @@ namespace UnityEngine
             return true;
         }
 
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds = true, int baseVertex = 0)
+        public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds, int baseVertex = 0)
         {
             if (!CanWrite() || !CheckIndices(indices, submesh)) return;
             _indices[submesh] = (int[])indices.Clone();
             _topologies[submesh] = topology;
-            if (calculateBounds) RecalculateBounds();
         }
         public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool writeBounds)
         {
             SetIndices(indices, topology, submesh, writeBounds, 0);
         }
-        public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds = true, int baseVertex = 0)
+        public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds = true)
         {
             if (triangles.Count % 3 != 0) {
                 Debug.LogError("Failed setting triangles. The number of supplied triangle indices must be a multiple of 3.");
                 return;
             }
-            SetIndices(triangles.ToArray(), MeshTopology.Triangles, submesh, calculateBounds, baseVertex);
-        }
-
-        public Bounds bounds { get { return _bounds; } set { _bounds = value; } }
-        public void RecalculateBounds()
-        {
-            if (_vertices.Count == 0) { _bounds = new Bounds(Vector3.zero, Vector3.zero); return; }
-            Vector3 min = _vertices[0], max = _vertices[0];
-            foreach (var v in _vertices) { min = Vector3.Min(min, v); max = Vector3.Max(max, v); }
-            _bounds = new Bounds((min + max) * 0.5f, max - min);
+            SetIndices(triangles.ToArray(), MeshTopology.Triangles, submesh, calculateBounds);
         }
 
         /// <summary>With markNoLongerReadable the CPU copy goes, as in Unity.</summary>
@@ -117,7 +106,6 @@ namespace UnityEngine
             _vertices.Clear(); _normals.Clear(); _uv.Clear();
             _indices = new List<int[]> { new int[0] };
             _topologies = new List<MeshTopology> { MeshTopology.Triangles };
-            _bounds = new Bounds(Vector3.zero, Vector3.zero);
         }
     }
 }

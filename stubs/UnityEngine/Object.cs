@@ -35,39 +35,16 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original) where T : Object
         {
-            return (T)Instantiate((Object)original);
-        }
-        public static T Instantiate<T>(T original, Transform parent) where T : Object
-        {
-            return (T)Instantiate((Object)original, parent, false);
-        }
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
-        {
-            return (T)Instantiate((Object)original, parent, worldPositionStays);
-        }
-
-        public static Object Instantiate(Object original)
-        {
-            CheckOriginal(original);
-            GameObject src = SourceObject(original);
-            if (src == null)
-                return original.CloneAsset();
-            var t = src.transform;
-            return CloneHierarchy(original, null, clone => {
+            return (T)Clone(original, null, (clone, t) => {
                 clone.localPosition = t.position;
                 clone.localRotation = t.rotation;
                 clone.localScale = t.localScale;
             });
         }
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace = false)
+        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays = false) where T : Object
         {
-            CheckOriginal(original);
-            GameObject src = SourceObject(original);
-            if (src == null)
-                return original.CloneAsset();
-            var t = src.transform;
-            return CloneHierarchy(original, parent, clone => {
-                if (instantiateInWorldSpace && parent != null) {
+            return (T)Clone(original, parent, (clone, t) => {
+                if (worldPositionStays && parent != null) {
                     clone.position = t.position;
                     clone.rotation = t.rotation;
                     clone.localScale = Transform.Div(t.lossyScale, parent.lossyScale);
@@ -77,12 +54,6 @@ namespace UnityEngine
                     clone.localScale = t.localScale;
                 }
             });
-        }
-
-        static void CheckOriginal(Object original)
-        {
-            if (IsNull(original))
-                throw new ArgumentException("The Object you want to instantiate is null.");
         }
 
         static GameObject SourceObject(Object original)
@@ -104,9 +75,14 @@ namespace UnityEngine
             return copy;
         }
 
-        static Object CloneHierarchy(Object original, Transform parent, Action<Transform> place)
+        /// <summary>A copy of an asset, or of the hierarchy holding original, placed by place(copy, source).</summary>
+        static Object Clone(Object original, Transform parent, Action<Transform, Transform> place)
         {
+            if (IsNull(original))
+                throw new ArgumentException("The Object you want to instantiate is null.");
             GameObject src = SourceObject(original);
+            if (src == null)
+                return original.CloneAsset();
             var map = new Dictionary<Object, Object>();
             GameObject root = CreateClones(src, map);
             root.name = src.name + "(Clone)";
@@ -115,7 +91,7 @@ namespace UnityEngine
                 if (kv.Key is Component sc && !(kv.Key is Transform))
                     CopyFields(sc, (Component)kv.Value, map);
             root.transform.SetParentNoNotify(parent);
-            place(root.transform);
+            place(root.transform, src.transform);
             StubEngine.RegisterRoot(root);
             root.UpdateActiveState();
             return map[original];
@@ -123,10 +99,9 @@ namespace UnityEngine
 
         static GameObject CreateClones(GameObject src, Dictionary<Object, Object> map)
         {
-            var dst = new GameObject(src.name, src.transform is RectTransform, true);
+            var dst = new GameObject(src.name, src.transform is RectTransform);
             dst.activeSelf_ = src.activeSelf;
             dst.layer = src.layer;
-            dst.tag = src.tag;
             map[src] = dst;
             map[src.transform] = dst.transform;
             var st = src.transform;

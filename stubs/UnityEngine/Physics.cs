@@ -5,16 +5,14 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public partial class Collider : Component
+    public abstract partial class Collider : Component
     {
         internal static readonly List<Collider> all = new List<Collider>();
-        bool _enabled = true;
-        public bool enabled { get { return _enabled; } set { _enabled = value; } }
 
         internal override void OnBecameActive() { if (!all.Contains(this)) all.Add(this); }
         internal override void OnComponentRemoved() { all.Remove(this); }
 
-        internal virtual bool Intersect(Ray ray, float max_distance, out RaycastHit hit) { hit = default(RaycastHit); return false; }
+        internal abstract bool Intersect(Ray ray, out RaycastHit hit);
     }
 
     public partial class BoxCollider : Collider
@@ -22,7 +20,7 @@ namespace UnityEngine
         public Vector3 center { get; set; } = Vector3.zero;
         public Vector3 size { get; set; } = Vector3.one;
 
-        internal override bool Intersect(Ray ray, float max_distance, out RaycastHit hit)
+        internal override bool Intersect(Ray ray, out RaycastHit hit)
         {
             hit = default(RaycastHit);
             var t = transform;
@@ -31,8 +29,6 @@ namespace UnityEngine
             Vector3 d = t.InverseTransformVector(ray.direction);
             Vector3 half = size * 0.5f;
             float tmin = float.NegativeInfinity, tmax = float.PositiveInfinity;
-            int axis_min = -1;
-            float sign_min = 0;
             for (int a = 0; a < 3; a++) {
                 float oa = o[a], da = d[a], h = Math.Abs(half[a]);
                 if (Math.Abs(da) < 1e-12f) {
@@ -40,21 +36,14 @@ namespace UnityEngine
                     continue;
                 }
                 float t1 = (-h - oa) / da, t2 = (h - oa) / da;
-                float s = -1;
-                if (t1 > t2) { var tmp = t1; t1 = t2; t2 = tmp; s = 1; }
-                if (t1 > tmin) { tmin = t1; axis_min = a; sign_min = s; }
+                if (t1 > t2) { var tmp = t1; t1 = t2; t2 = tmp; }
+                if (t1 > tmin) tmin = t1;
                 if (t2 < tmax) tmax = t2;
                 if (tmin > tmax) return false;
             }
             if (tmax < 0) return false;
-            float dist = tmin >= 0 ? tmin : 0;
-            if (dist > max_distance) return false;
-            Vector3 n_local = Vector3.zero;
-            if (axis_min >= 0) n_local[axis_min] = sign_min;
             hit = new RaycastHit {
-                point = ray.origin + ray.direction * dist,
-                normal = tmin >= 0 ? t.TransformDirection(n_local).normalized : -ray.direction,
-                distance = dist,
+                distance = tmin >= 0 ? tmin : 0,
                 collider = this,
             };
             return true;
@@ -63,26 +52,19 @@ namespace UnityEngine
 
     public partial struct RaycastHit
     {
-        public Vector3 point { get; set; }
-        public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; set; }
-        public Transform transform => collider ? collider.transform : null;
     }
 
     public static partial class Physics
     {
-        public const int DefaultRaycastLayers = ~(1 << 2);
-
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers)
+        public static bool Raycast(Ray ray, out RaycastHit hitInfo)
         {
             hitInfo = default(RaycastHit);
             bool found = false;
             foreach (var c in all_colliders()) {
-                if (!c.enabled || !c.gameObject.activeInHierarchy) continue;
-                if ((layerMask & (1 << c.gameObject.layer)) == 0) continue;
-                if (c.Intersect(ray, maxDistance, out var h) && (!found || h.distance < hitInfo.distance)) {
+                if (!c.gameObject.activeInHierarchy) continue;
+                if (c.Intersect(ray, out var h) && (!found || h.distance < hitInfo.distance)) {
                     hitInfo = h;
                     found = true;
                 }

@@ -19,53 +19,26 @@ namespace UnityEngine
                 }
                 return _mesh;
             }
-            set { _mesh = value; own_mesh = true; }
         }
     }
 
     public partial class Renderer : Component
     {
-        bool _enabled = true;
         Material[] _materials = new Material[0];
-        [NonSerialized] bool own_materials;
 
-        public bool enabled { get { return _enabled; } set { _enabled = value; } }
+        public bool enabled { get; set; } = true;
         public bool receiveShadows { get; set; } = true;
 
         public Material sharedMaterial {
             get { return _materials.Length > 0 ? _materials[0] : null; }
             set {
                 if (_materials.Length == 0) _materials = new Material[1];
-                else _materials = (Material[])_materials.Clone();
                 _materials[0] = value;
-                own_materials = false;
             }
         }
         public Material[] sharedMaterials {
             get { return (Material[])_materials.Clone(); }
-            set { _materials = value == null ? new Material[0] : (Material[])value.Clone(); own_materials = false; }
-        }
-        /// <summary>As in Unity, the first read gives this renderer its own copies of its materials.</summary>
-        public Material material {
-            get { MakeOwnMaterials(); return _materials.Length > 0 ? _materials[0] : null; }
-            set { sharedMaterial = value; own_materials = true; }
-        }
-        public Material[] materials {
-            get { MakeOwnMaterials(); return (Material[])_materials.Clone(); }
-            set { sharedMaterials = value; own_materials = true; }
-        }
-        void MakeOwnMaterials()
-        {
-            if (own_materials) return;
-            var m = new Material[_materials.Length];
-            for (int i = 0; i < m.Length; i++) {
-                if (_materials[i]) {
-                    m[i] = new Material(_materials[i]);
-                    m[i].name = _materials[i].name + " (Instance)";
-                }
-            }
-            _materials = m;
-            own_materials = true;
+            set { _materials = value == null ? new Material[0] : (Material[])value.Clone(); }
         }
     }
 

@@ -1,6 +1,5 @@
 // Stand-in for Unity's Resources and RenderSettings, written from the game's calls. Resources.Register is
 // the stand-in's own addition: the game's built-in assets are registered under their path.
-using System;
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -12,46 +11,37 @@ namespace UnityEngine
         /// <summary>Stand-in extra: makes Resources.Load(path) return obj.</summary>
         public static void Register(string path, Object obj) { assets[path] = obj; }
 
-        public static Object Load(string path)
+        public static T Load<T>(string path) where T : Object
         {
             assets.TryGetValue(path, out var o);
-            return o ? o : null;
+            if (!o) return null;
+            if (o is GameObject g && typeof(Component).IsAssignableFrom(typeof(T)))
+                return g.GetComponent<T>();
+            return o as T;
         }
-        public static Object Load(string path, Type type)
-        {
-            var o = Load(path);
-            if (o is GameObject g && type != typeof(GameObject) && typeof(Component).IsAssignableFrom(type))
-                return g.GetComponent(type);
-            return o != null && type.IsInstanceOfType(o) ? o : null;
-        }
-        public static T Load<T>(string path) where T : Object { return (T)Load(path, typeof(T)); }
     }
 
     public static partial class RenderSettings
     {
-        static Light _sun;
         public static Material skybox { get; set; }
         public static float ambientIntensity { get; set; } = 1f;
         public static Color ambientLight { get; set; } = new Color(0.212f, 0.227f, 0.259f, 1f);
         public static Rendering.AmbientMode ambientMode { get; set; } = Rendering.AmbientMode.Skybox;
 
-        /// <summary>The set sun, else (as Unity picks it) the brightest active directional light.</summary>
+        /// <summary>As Unity picks it: the brightest active directional light.</summary>
         public static Light sun {
             get {
-                if (_sun) return _sun;
                 Light best = null;
                 foreach (var l in Light.all)
                     if (l && l.type == LightType.Directional && l.gameObject.activeInHierarchy && (best == null || l.intensity > best.intensity))
                         best = l;
                 return best;
             }
-            set { _sun = value; }
         }
 
         /// <summary>Each scene starts with its own settings.</summary>
         internal static void Reset()
         {
-            _sun = null;
             skybox = null;
             ambientIntensity = 1f;
             ambientLight = new Color(0.212f, 0.227f, 0.259f, 1f);

@@ -1,5 +1,5 @@
 // The stand-in engine's own control surface and frame loop: it plays the part of Unity's player loop
-// (Awake/OnEnable/Start/Update/LateUpdate/OnGUI/OnDisable/OnDestroy, coroutines, cameras, delayed
+// (Awake/OnEnable/Start/Update/OnGUI/OnDisable/OnDestroy, coroutines, cameras, delayed
 // Destroy, scene loads). Not a Unity API: the host drives it.
 using System;
 using System.Collections;
@@ -23,12 +23,8 @@ namespace UnityEngine
         /// <summary>One line per draw of the last completed frame.</summary>
         public static List<string> LastFrameDraws { get; private set; } = new List<string>();
 
-        /// <summary>Set by Application.Quit.</summary>
-        public static bool QuitRequested { get; internal set; }
-
-        /// <summary>The frame phase running now (coroutines use it to know when they resume).</summary>
-        internal static int phase;
-        internal const int PHASE_FIXED = 1, PHASE_UPDATE = 2, PHASE_LATE = 3, PHASE_RENDER = 4, PHASE_END = 5;
+        /// <summary>The frame phases in which coroutines resume.</summary>
+        internal const int PHASE_FIXED = 1, PHASE_UPDATE = 2;
 
         // ---- registries ----
 
@@ -107,22 +103,20 @@ namespace UnityEngine
         // ---- frame loop ----
 
         /// <summary>Runs one frame.</summary>
-        public static void RunFrame(float deltaTime = 1f / 60)
+        public static void RunFrame(float deltaTime)
         {
             SceneManagement.SceneManager.ApplyPendingLoad();
             Time.Advance(deltaTime);
 
             // physics step: WaitForFixedUpdate resumes here
-            phase = PHASE_FIXED;
             Coroutine.ResumeAll(PHASE_FIXED);
 
             BeforeUpdate?.Invoke();
 
-            phase = PHASE_UPDATE;
             foreach (var mb in behaviours.ToArray())
                 if (!mb.started && mb.isActiveAndEnabled) {
                     mb.started = true;
-                    StubEngine.SendMessage(mb, "Start");
+                    SendMessage(mb, "Start");
                 }
             foreach (var mb in behaviours.ToArray())
                 if (mb.started && mb.isActiveAndEnabled)
@@ -130,12 +124,6 @@ namespace UnityEngine
 
             Coroutine.ResumeAll(PHASE_UPDATE);
 
-            phase = PHASE_LATE;
-            foreach (var mb in behaviours.ToArray())
-                if (mb.started && mb.isActiveAndEnabled)
-                    SendMessage(mb, "LateUpdate");
-
-            phase = PHASE_RENDER;
             foreach (var cam in Camera.Enabled())
                 if (cam.isActiveAndEnabled) cam.Render();
 
@@ -145,16 +133,12 @@ namespace UnityEngine
                     SendMessage(mb, "OnGUI");
             GUILayout.EndFrame();
 
-            phase = PHASE_END;
-            Coroutine.ResumeAll(PHASE_END);
-
             foreach (var obj in destroy_queue.ToArray()) {
                 destroy_queue.Remove(obj);
                 if (!obj.destroyed) obj.DestroyNow();
             }
             LastFrameDraws = current_draws;
             current_draws = new List<string>();
-            phase = 0;
         }
 
         /// <summary>OnApplicationQuit on all behaviours, then every object goes (OnDisable, OnDestroy).</summary>

@@ -22,15 +22,8 @@ namespace UnityEngine
         }
 
         public Vector3 localPosition { get { return local_position; } set { local_position = value; } }
-        public Quaternion localRotation { get { return local_rotation; } set { local_rotation = Normalize(value); } }
+        public Quaternion localRotation { get { return local_rotation; } set { local_rotation = Quaternion.Normalize(value); } }
         public Vector3 localScale { get { return local_scale; } set { local_scale = value; } }
-
-        static Quaternion Normalize(Quaternion q)
-        {
-            float n = (float)Math.Sqrt(q.x * q.x + q.y * q.y + q.z * q.z + q.w * q.w);
-            if (n < 1e-20f) return Quaternion.identity;
-            return new Quaternion(q.x / n, q.y / n, q.z / n, q.w / n);
-        }
 
         public Vector3 position {
             get { return parent_ == null ? local_position : parent_.TransformPoint(local_position); }
@@ -40,12 +33,9 @@ namespace UnityEngine
             get { return parent_ == null ? local_rotation : parent_.rotation * local_rotation; }
             set { localRotation = parent_ == null ? value : Quaternion.Inverse(parent_.rotation) * value; }
         }
-        public Vector3 eulerAngles { get { return rotation.eulerAngles; } set { rotation = Quaternion.Euler(value); } }
         public Vector3 lossyScale => parent_ == null ? local_scale : Mul(parent_.lossyScale, local_scale);
 
-        public Vector3 forward { get { return rotation * Vector3.forward; } set { rotation = Quaternion.LookRotation(value); } }
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
+        public Vector3 forward => rotation * Vector3.forward;
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
         {
@@ -63,13 +53,6 @@ namespace UnityEngine
             if (parent_ != null) p = parent_.InverseTransformPoint(p);
             return Div(Quaternion.Inverse(local_rotation) * (p - local_position), local_scale);
         }
-        public Vector3 TransformDirection(Vector3 d) { return rotation * d; }
-        public Vector3 InverseTransformDirection(Vector3 d) { return Quaternion.Inverse(rotation) * d; }
-        public Vector3 TransformVector(Vector3 v)
-        {
-            Vector3 r = local_rotation * Mul(local_scale, v);
-            return parent_ == null ? r : parent_.TransformVector(r);
-        }
         public Vector3 InverseTransformVector(Vector3 v)
         {
             if (parent_ != null) v = parent_.InverseTransformVector(v);
@@ -82,19 +65,17 @@ namespace UnityEngine
                 return parent_ == null ? m : parent_.localToWorldMatrix * m;
             }
         }
-        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
 
-        public void LookAt(Vector3 worldPosition) { LookAt(worldPosition, Vector3.up); }
-        public void LookAt(Vector3 worldPosition, Vector3 worldUp)
+        public void LookAt(Vector3 worldPosition)
         {
             Vector3 d = worldPosition - position;
             if (d.sqrMagnitude < 1e-12f) return;
-            rotation = Quaternion.LookRotation(d, worldUp);
+            rotation = Quaternion.LookRotation(d, Vector3.up);
         }
 
         // ---- hierarchy ----
 
-        public Transform parent { get { return parent_; } set { SetParent(value, true); } }
+        public Transform parent => parent_;
         public Transform root {
             get {
                 Transform t = this;
@@ -120,8 +101,7 @@ namespace UnityEngine
             return t;
         }
 
-        public void SetParent(Transform p) { SetParent(p, true); }
-        public void SetParent(Transform p, bool worldPositionStays)
+        public void SetParent(Transform p, bool worldPositionStays = true)
         {
             if (ReferenceEquals(p, null) == false && p.destroyed) p = null;
             if (p == parent_) return;

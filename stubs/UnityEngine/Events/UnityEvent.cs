@@ -9,7 +9,6 @@ namespace UnityEngine.Events
 {
     public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
-    public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
 
     [Serializable]
     public abstract partial class UnityEventBase
@@ -17,16 +16,10 @@ namespace UnityEngine.Events
         [NonSerialized] internal List<Delegate> persistent = new List<Delegate>();
         [NonSerialized] internal List<Delegate> runtime = new List<Delegate>();
 
-        public int GetPersistentEventCount() { return persistent.Count; }
         public void RemoveAllListeners() { runtime.Clear(); }
 
         protected void Add(Delegate d) { if (d != null) runtime.Add(d); }
         protected void AddPersistent(Delegate d) { if (d != null) persistent.Add(d); }
-        protected void Remove(Delegate d)
-        {
-            int i = runtime.LastIndexOf(d);
-            if (i >= 0) runtime.RemoveAt(i);
-        }
         protected Delegate[] Listeners()
         {
             var all = new List<Delegate>(persistent);
@@ -53,7 +46,6 @@ namespace UnityEngine.Events
     public partial class UnityEvent : UnityEventBase
     {
         public void AddListener(UnityAction call) { Add(call); }
-        public void RemoveListener(UnityAction call) { Remove(call); }
         /// <summary>Stand-in extra: a listener wired as in the editor (kept by Instantiate).</summary>
         public void AddPersistentListener(UnityAction call) { AddPersistent(call); }
         public void Invoke()
@@ -66,24 +58,11 @@ namespace UnityEngine.Events
     public partial class UnityEvent<T0> : UnityEventBase
     {
         public void AddListener(UnityAction<T0> call) { Add(call); }
-        public void RemoveListener(UnityAction<T0> call) { Remove(call); }
         /// <summary>Stand-in extra: a listener wired as in the editor (kept by Instantiate).</summary>
         public void AddPersistentListener(UnityAction<T0> call) { AddPersistent(call); }
         public void Invoke(T0 arg0)
         {
             foreach (UnityAction<T0> d in Listeners()) d(arg0);
-        }
-    }
-
-    [Serializable]
-    public partial class UnityEvent<T0, T1> : UnityEventBase
-    {
-        public void AddListener(UnityAction<T0, T1> call) { Add(call); }
-        public void RemoveListener(UnityAction<T0, T1> call) { Remove(call); }
-        public void AddPersistentListener(UnityAction<T0, T1> call) { AddPersistent(call); }
-        public void Invoke(T0 arg0, T1 arg1)
-        {
-            foreach (UnityAction<T0, T1> d in Listeners()) d(arg0, arg1);
         }
     }
 }

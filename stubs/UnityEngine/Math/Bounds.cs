@@ -14,11 +14,10 @@ namespace UnityEngine
             m_extents = size * 0.5f;
         }
 
-        public Vector3 center { get => m_center; set => m_center = value; }
-        public Vector3 extents { get => m_extents; set => m_extents = value; }
-        public Vector3 size { get => m_extents * 2f; set => m_extents = value * 0.5f; }
-        public Vector3 min { get => m_center - m_extents; set => SetMinMax(value, max); }
-        public Vector3 max { get => m_center + m_extents; set => SetMinMax(min, value); }
+        public Vector3 center => m_center;
+        public Vector3 size => m_extents * 2f;
+        public Vector3 min => m_center - m_extents;
+        public Vector3 max => m_center + m_extents;
 
         public void SetMinMax(Vector3 min, Vector3 max)
         {
@@ -34,13 +33,6 @@ namespace UnityEngine
         {
             Encapsulate(bounds.min);
             Encapsulate(bounds.max);
-        }
-
-        /// <summary>True if the point is inside the box or on its surface.</summary>
-        public bool Contains(Vector3 point)
-        {
-            Vector3 lo = min, hi = max;
-            return point.x >= lo.x && point.x <= hi.x && point.y >= lo.y && point.y <= hi.y && point.z >= lo.z && point.z <= hi.z;
         }
 
         public bool Equals(Bounds other) => m_center.Equals(other.m_center) && m_extents.Equals(other.m_extents);

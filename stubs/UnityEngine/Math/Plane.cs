@@ -16,9 +16,6 @@ namespace UnityEngine
             m_distance = -Vector3.Dot(m_normal, inPoint);
         }
 
-        public Vector3 normal => m_normal;
-        public float distance => m_distance;
-
         /// <summary>Distance along the ray to the plane. False when the ray is parallel to the plane
         /// (enter = 0) or meets it behind its origin (enter is then negative).</summary>
         public bool Raycast(Ray ray, out float enter)

@@ -14,7 +14,6 @@ namespace UnityEngine
         public float z;
 
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-        public Vector3(float x, float y) { this.x = x; this.y = y; this.z = 0f; }
 
         public float this[int index] {
             get {
@@ -48,8 +47,6 @@ namespace UnityEngine
         public float magnitude => (float)Math.Sqrt(x * x + y * y + z * z);
 
         public Vector3 normalized => Normalize(this);
-
-        public void Normalize() { this = Normalize(this); }
 
         public static Vector3 Normalize(Vector3 value)
         {
@@ -85,9 +82,6 @@ namespace UnityEngine
             return new Vector3(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t);
         }
 
-        /// <summary>Component-wise product.</summary>
-        public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
-
         public static Vector3 Min(Vector3 lhs, Vector3 rhs)
             => new Vector3(Math.Min(lhs.x, rhs.x), Math.Min(lhs.y, rhs.y), Math.Min(lhs.z, rhs.z));
 
@@ -106,7 +100,6 @@ namespace UnityEngine
         public static bool operator !=(Vector3 lhs, Vector3 rhs) => !(lhs == rhs);
 
         public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
-        public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
 
         public bool Equals(Vector3 other) => x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z);
         public override bool Equals(object other) => other is Vector3 v && Equals(v);

@@ -22,8 +22,7 @@ namespace UnityEngine
         public static bool operator ==(Vector4 lhs, Vector4 rhs) => (lhs - rhs).sqrMagnitude < kEpsilon * kEpsilon;
         public static bool operator !=(Vector4 lhs, Vector4 rhs) => !(lhs == rhs);
 
-        /// <summary>w = 0 going up; w is dropped going down.</summary>
-        public static implicit operator Vector4(Vector3 v) => new Vector4(v.x, v.y, v.z, 0f);
+        /// <summary>w is dropped.</summary>
         public static implicit operator Vector3(Vector4 v) => new Vector3(v.x, v.y, v.z);
 
         public bool Equals(Vector4 other) => x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z) && w.Equals(other.w);

@@ -6,7 +6,7 @@ using UnityEngine.Events;
 
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
+    public enum RenderMode { WorldSpace = 2 }
 
     [RequireComponent(typeof(RectTransform))]
     public sealed partial class Canvas : Behaviour
@@ -41,7 +41,7 @@ namespace UnityEngine.UI
     public partial class Button : Selectable
     {
         [Serializable] public partial class ButtonClickedEvent : UnityEvent { }
-        public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
+        public ButtonClickedEvent onClick { get; } = new ButtonClickedEvent();
 
         /// <summary>Stand-in extra: a pointer click (does nothing when inactive or not interactable).</summary>
         public bool Press()
@@ -55,7 +55,7 @@ namespace UnityEngine.UI
     public partial class Toggle : Selectable
     {
         [Serializable] public partial class ToggleEvent : UnityEvent<bool> { }
-        public ToggleEvent onValueChanged { get; set; } = new ToggleEvent();
+        public ToggleEvent onValueChanged { get; } = new ToggleEvent();
         bool m_IsOn;
 
         /// <summary>Setting a new value raises onValueChanged.</summary>
@@ -72,7 +72,7 @@ namespace UnityEngine.UI
     public partial class Slider : Selectable
     {
         [Serializable] public partial class SliderEvent : UnityEvent<float> { }
-        public SliderEvent onValueChanged { get; set; } = new SliderEvent();
+        public SliderEvent onValueChanged { get; } = new SliderEvent();
         public float minValue { get; set; } = 0f;
         public float maxValue { get; set; } = 1f;
         public bool wholeNumbers { get; set; }
@@ -83,7 +83,7 @@ namespace UnityEngine.UI
         public float value {
             get { return m_Value; }
             set {
-                float v = Mathf.Clamp(value, Math.Min(minValue, maxValue), Math.Max(minValue, maxValue));
+                float v = Mathf.Clamp(value, minValue, maxValue);
                 if (wholeNumbers) v = (float)Math.Round(v);
                 if (m_Value == v) return;
                 m_Value = v;
@@ -95,23 +95,18 @@ namespace UnityEngine.UI
     public partial class InputField : Selectable
     {
         [Serializable] public partial class SubmitEvent : UnityEvent<string> { }
-        [Serializable] public partial class OnChangeEvent : UnityEvent<string> { }
-        public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
-        public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
+        public SubmitEvent onEndEdit { get; } = new SubmitEvent();
         /// <summary>The Text that shows the field's text.</summary>
         public Text textComponent { get; set; }
         string m_Text = "";
         [NonSerialized] bool editing;
 
-        /// <summary>Setting a new text shows it and raises onValueChanged.</summary>
+        /// <summary>Setting a new text shows it.</summary>
         public string text {
             get { return m_Text; }
             set {
-                value = value ?? "";
-                if (m_Text == value) return;
-                m_Text = value;
-                if (textComponent) textComponent.text = value;
-                onValueChanged.Invoke(value);
+                m_Text = value ?? "";
+                if (textComponent) textComponent.text = m_Text;
             }
         }
 
@@ -124,7 +119,7 @@ namespace UnityEngine.UI
         }
 
         /// <summary>Stand-in extra: the player selects the field, types TEXT and leaves it
-        /// (onValueChanged, then onEndEdit). Does nothing when inactive or not interactable.</summary>
+        /// (onEndEdit). Does nothing when inactive or not interactable.</summary>
         public bool TypeAndEndEdit(string value)
         {
             if (!IsActive() || !IsInteractable()) return false;
