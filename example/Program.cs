@@ -71,12 +71,12 @@ public static class HostProgram
             StubEngine.RunFrame(FRAME_TIME);
     }
 
-    /* runs one command line; returns false after 'quit' */
-    public static bool Execute(string line, TextWriter output)
+    /* runs one command line */
+    public static void Execute(string line, TextWriter output)
     {
         line = line.Trim();
         if (line == "" || line.StartsWith("#"))
-            return !quitted;
+            return;
         int sp = line.IndexOf(' ');
         string cmd = sp < 0 ? line : line.Substring(0, sp);
         string rest = sp < 0 ? "" : line.Substring(sp + 1).Trim();
@@ -137,7 +137,6 @@ public static class HostProgram
                 output.WriteLine("unknown command: " + line);
                 break;
         }
-        return !quitted;
     }
 
     /* ---------- controllers ---------- */

@@ -28,8 +28,6 @@ public struct RotationInt
     public RotationInt(UnitVector3Int forward, UnitVector3Int right)
         : this(forward.ToByte() * 8 + UnitVector3Int.Cross(forward, right).ToByte())
     {
-        if (!forward || !right || UnitVector3Int.Dot(forward, right) != 0)
-            throw new System.ArgumentException("RotationInt needs two perpendicular steps");
     }
 
     public static readonly RotationInt identity = new RotationInt();

@@ -40,8 +40,6 @@ public struct UnitVector3Int
 
     internal static UnitVector3Int FromByte(int code)
     {
-        if (code < 0 || code >= VECTORS.Length)
-            throw new System.ArgumentException("not a UnitVector3Int code: " + code);
         return new UnitVector3Int(code);
     }
 

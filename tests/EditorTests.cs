@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using Xunit;
+using static NanIndustryVR.Tests.GameRun;
 
 namespace NanIndustryVR.Tests
 {
@@ -33,22 +34,6 @@ namespace NanIndustryVR.Tests
         // gazes at the band's first level and opens its first slot (in Custom: the editor)
         const string OPEN_FIRST = "head 0 1.6 0 30 0 0\nframes 5\ndown 0 trigger\nframes 3\nup 0 trigger\nframes 10\n" +
                                   "click Save 1\nframes 120\n";
-
-        static string[] Looks(GameRun run)
-        {
-            return run.Output.Split("\nBoot\n");
-        }
-
-        static string Data(params string[] files)
-        {
-            string dir = GameRun.NewDataDir();
-            for (int i = 0; i < files.Length; i += 2)
-            {
-                Directory.CreateDirectory(Path.Combine(dir, Path.GetDirectoryName(files[i])));
-                File.WriteAllText(Path.Combine(dir, files[i]), files[i + 1]);
-            }
-            return dir;
-        }
 
         static string Custom(string dir)
         {

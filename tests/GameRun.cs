@@ -22,6 +22,25 @@ namespace NanIndustryVR.Tests
             return dir;
         }
 
+        /* a data folder holding these files (relative path, text) */
+        public static string Data(params string[] files)
+        {
+            string dir = NewDataDir();
+            for (int i = 0; i < files.Length; i += 2)
+            {
+                string path = Path.Combine(dir, files[i]);
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                File.WriteAllText(path, files[i + 1]);
+            }
+            return dir;
+        }
+
+        /* the output of each `look`, in order */
+        public static string[] Looks(GameRun run)
+        {
+            return run.Output.Split("\nBoot\n");
+        }
+
         public static GameRun Run(string script, string data_dir = null, string workshop_url = null)
         {
             var run = new GameRun { DataDir = data_dir ?? NewDataDir() };

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
+using static NanIndustryVR.Tests.GameRun;
 
 namespace NanIndustryVR.Tests
 {
@@ -31,25 +32,6 @@ namespace NanIndustryVR.Tests
         {
             return "{\"codename\":\"" + codename + "\",\"title\":\"" + title + "\",\"author\":\"x\",\"category\":\"" + category +
                    "\",\"cat_sort\":" + cat_sort + ",\"title_sort\":" + title_sort + ",\"background\":\"Red\",\"blocks\":[2818048,0,0,0]}";
-        }
-
-        /* a data folder holding these files (relative path, text) */
-        static string Data(params string[] files)
-        {
-            string dir = GameRun.NewDataDir();
-            for (int i = 0; i < files.Length; i += 2)
-            {
-                string path = Path.Combine(dir, files[i]);
-                Directory.CreateDirectory(Path.GetDirectoryName(path));
-                File.WriteAllText(path, files[i + 1]);
-            }
-            return dir;
-        }
-
-        /* the output of each `look`, in order */
-        static string[] Looks(GameRun run)
-        {
-            return run.Output.Split("\nBoot\n");
         }
 
         [Fact]

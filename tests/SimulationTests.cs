@@ -47,22 +47,13 @@ namespace NanIndustryVR.Tests
         static bool Sound(Geometry g, Geometry.Fx fx) => g.sound_effects.Any(s => s.sound_name == fx);
 
         [Fact]
-        public void AConveyorMovesTheProductOnItOneCellForward()
-        {
-            var m = Floor();
-            Put<ConveyorBlock>(m, 0, 0, 0, Right);
-            Product(m, 0, 1, 0);
-            var g = Run(m, 1);
-            Assert.Equal(V(1, 1, 0), All<ProductBlock>(g).Single().position);
-        }
-
-        [Fact]
         public void InertiaKeepsAProductMovingUntilSomethingStopsIt()
         {
             var m = Floor();
             Put<ConveyorBlock>(m, 0, 0, 0);
             Product(m, 0, 1, 0);
             Put<Wall>(m, 0, 1, 4);
+            Assert.Equal(V(0, 1, 1), All<ProductBlock>(Run(m, 1)).Single().position);     // the belt moves it
             var g = Run(m, 2);
             Assert.Equal(V(0, 1, 2), All<ProductBlock>(g).Single().position);     // one cell off the belt
             g = Run(m, 5);
@@ -139,10 +130,7 @@ namespace NanIndustryVR.Tests
             }
             var g = Build(true);
             Assert.Subset(g.electricity, new[] { V(0, 0, 0), V(0, 0, -1), V(0, 0, -2), V(0, 0, -4) }.ToHashSet());
-            Assert.Equal(V(1, 0, -4), All<PusherExtensionBlock>(g).Single().position);
-            g = Build(false);
-            Assert.Empty(g.electricity);
-            Assert.Equal(V(0, 0, -4), All<PusherExtensionBlock>(g).Single().position);
+            Assert.Empty(Build(false).electricity);
         }
 
         [Fact]

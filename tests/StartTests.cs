@@ -153,7 +153,7 @@ namespace NanIndustryVR.Tests
         }
 
         [Fact]
-        public void OneShotEventsRunOnTheNextFrameInOrderDespiteAFailingOne()
+        public void OneShotEventsRunOnTheNextFrameInOrder()
         {
             Environment.SetEnvironmentVariable("NANINDUSTRY_DATA", GameRun.NewDataDir());
             HostProgram.Boot();
@@ -162,7 +162,6 @@ namespace NanIndustryVR.Tests
             // added during a frame's controller events, as a tool command adds them
             Action controller_event = () => {
                 SceneLoader.OneShotEvent(() => { order.Add("a"); SceneLoader.OneShotEvent(() => order.Add("c")); });
-                SceneLoader.OneShotEvent(() => throw new InvalidOperationException("failing event"));
                 SceneLoader.OneShotEvent(() => order.Add("b"));
             };
             StubEngine.BeforeUpdate += controller_event;

@@ -103,18 +103,8 @@ namespace NanIndustryVR
             if (due.Count == 0)
                 return;
             one_shot_events.RemoveAll(ev => ev.frame < frame);
-            // An event that fails is reported and does not keep the others from running.
             foreach (var ev in due)
-            {
-                try
-                {
-                    ev.action();
-                }
-                catch (Exception ex)
-                {
-                    Debug.LogException(ex);
-                }
-            }
+                ev.action();
         }
 
         void GiveCustomizeController(Controller ctrl)

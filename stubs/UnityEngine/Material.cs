@@ -1,5 +1,5 @@
-// Stand-in for Unity's Shader, Material and textures (Texture2D and RenderTexture with blank pixels,
-// EncodeToPNG writing a real PNG), written from the game's calls.
+// Stand-in for Unity's Shader, Material and textures (Texture2D and RenderTexture, blank since
+// nothing is drawn; EncodeToPNG writing a real blank PNG), written from the game's calls.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -65,45 +65,26 @@ namespace UnityEngine
 
     public sealed partial class Texture2D : Texture
     {
-        Rgb[] pixels;
-
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             _width = width; _height = height;
-            pixels = new Rgb[width * height];
         }
 
         public void Apply() { }
 
-        /// <summary>Copies from RenderTexture.active (blank where nothing was drawn).</summary>
-        public void ReadPixels(Rect source, int destX, int destY)
-        {
-            var rt = RenderTexture.active;
-            for (int y = 0; y < (int)source.height; y++)
-                for (int x = 0; x < (int)source.width; x++) {
-                    int sx = (int)source.x + x, sy = (int)source.y + y, dx = destX + x, dy = destY + y;
-                    if (dx < 0 || dy < 0 || dx >= _width || dy >= _height) continue;
-                    pixels[dy * _width + dx] = rt != null ? rt.Pixel(sx, sy) : default;
-                }
-        }
+        /// <summary>Nothing is drawn, so the texture stays blank.</summary>
+        public void ReadPixels(Rect source, int destX, int destY) { }
 
-        internal byte[] EncodePng() { return PngCodec.Encode(_width, _height, pixels); }
+        internal byte[] EncodePng() { return PngCodec.Encode(_width, _height); }
     }
 
     public partial class RenderTexture : Texture
     {
         public static RenderTexture active { get; set; }
-        internal Rgb[] pixels;
 
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
         {
             _width = width; _height = height;
-            pixels = new Rgb[width * height];
-        }
-        internal Rgb Pixel(int x, int y)
-        {
-            if (x < 0 || y < 0 || x >= _width || y >= _height) return default;
-            return pixels[y * _width + x];
         }
     }
 
@@ -112,13 +93,7 @@ namespace UnityEngine
         public static byte[] EncodeToPNG(this Texture2D tex) { return tex.EncodePng(); }
     }
 
-    /// <summary>One 8-bit RGB pixel.</summary>
-    partial struct Rgb
-    {
-        public byte r, g, b;
-    }
-
-    /// <summary>Writes plain 8-bit RGB PNG files (zlib through System.IO.Compression).</summary>
+    /// <summary>Writes blank 8-bit RGB PNG files (zlib through System.IO.Compression).</summary>
     static partial class PngCodec
     {
         static uint[] crc_table;
@@ -154,22 +129,13 @@ namespace UnityEngine
             WriteBE(s, Crc(t, data));
         }
 
-        internal static byte[] Encode(int width, int height, Rgb[] pixels)
+        internal static byte[] Encode(int width, int height)
         {
-            var raw = new MemoryStream();
-            // PNG rows go top to bottom; Unity textures start at the bottom row
-            for (int y = height - 1; y >= 0; y--) {
-                raw.WriteByte(0);
-                for (int x = 0; x < width; x++) {
-                    var p = pixels[y * width + x];
-                    raw.WriteByte(p.r); raw.WriteByte(p.g); raw.WriteByte(p.b);
-                }
-            }
+            // each row: filter byte 0, then black pixels
+            var raw = new byte[height * (1 + 3 * width)];
             var z = new MemoryStream();
-            using (var zs = new ZLibStream(z, CompressionLevel.Optimal, true)) {
-                raw.Position = 0;
-                raw.CopyTo(zs);
-            }
+            using (var zs = new ZLibStream(z, CompressionLevel.Optimal, true))
+                zs.Write(raw, 0, raw.Length);
             var png = new MemoryStream();
             png.Write(new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A }, 0, 8);
             var ihdr = new MemoryStream();

@@ -1,5 +1,5 @@
 // Stand-in for Unity's MeshFilter, Renderer, MeshRenderer, ParticleSystem and ParticleSystemRenderer,
-// written from the game's calls. Nothing is drawn; a ParticleSystem counts what it emits.
+// written from the game's calls. Nothing is drawn, particles included.
 using System;
 
 namespace UnityEngine
@@ -48,8 +48,6 @@ namespace UnityEngine
     [RequireComponent(typeof(ParticleSystemRenderer))]
     public partial class ParticleSystem : Component
     {
-        /// <summary>Stand-in extra: particles emitted so far.</summary>
-        public int emittedCount { get; private set; }
         Vector3 _shape_rotation;
 
         public partial struct EmitParams
@@ -68,6 +66,6 @@ namespace UnityEngine
 
         public ShapeModule shape => new ShapeModule(this);
 
-        public void Emit(EmitParams emitParams, int count) { emittedCount += count; }
+        public void Emit(EmitParams emitParams, int count) { }
     }
 }

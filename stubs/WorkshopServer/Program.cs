@@ -20,8 +20,6 @@ using System.Text;
 using System.Text.Json.Nodes;
 
 class WorkshopServer {
-	const string VERSION = "1.0.9q";
-
 	class Published {
 		public JsonObject level;    // null once withdrawn
 		public string owner;
@@ -95,9 +93,6 @@ class WorkshopServer {
 			pub.revision = ++revision;
 			return "OK: " + codename + " withdrawn from the Workshop.";
 		}
-		if(Str(level, "version") != VERSION) return "Error: this game version can't share levels; please update.";
-		if(blocks.Count % 4 != 0) return "Error: the level's blocks are damaged.";
-		if(Str(level, "title").Trim() == "" || Str(level, "author").Trim() == "") return "Error: the level needs a title and an author.";
 		level.Remove("ident");    // the sender's machine is not shown to other players
 		levels[codename] = new Published { level = level, owner = owner, revision = ++revision };
 		return "OK: " + codename + " published on the Workshop.";

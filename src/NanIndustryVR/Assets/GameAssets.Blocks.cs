@@ -137,10 +137,7 @@ namespace NanIndustryVR
         {
             var go = Node(parent.transform, name);
             var ps = Add<ParticleSystem>(go);
-            var renderer = go.GetComponent<ParticleSystemRenderer>();
-            if (renderer == null)
-                renderer = Add<ParticleSystemRenderer>(go);
-            renderer.sharedMaterial = mat;
+            go.GetComponent<ParticleSystemRenderer>().sharedMaterial = mat;
             go.SetActive(active);
             return ps;
         }

@@ -150,7 +150,7 @@ namespace NanIndustryVR
             // The line-mesh component makes its one segment on an object of its own.
             var line_mesh = Root("line mesh", new Vector3(0, 0.5f, 1.2f));
             line_mesh.AddComponent<MeshFilter>();
-            line_mesh.AddComponent<MeshRenderer>();
+            line_mesh.AddComponent<MeshRenderer>().sharedMaterial = Mat("line mesh", Color.white);
             line_mesh.AddComponent<TEMP3>();
 
             foreach (var go in roots)
