@@ -101,6 +101,16 @@ namespace NanIndustryVR.Tests
             Assert.Equal("1/19 (-2,1,0) 1/19 (-1,1,0)", Blocks(run));
         }
 
+        // A selection dragged away and back to its place stays selected, so removing it removes it.
+        [Fact]
+        public void Job9_ASelectionDraggedBackToItsPlaceStaysSelected()
+        {
+            var run = GameRun.Run(OPEN + Tool(SELECT) + Drag("-1 0 0", "-1 0 1") + "ctrl 1 cell -1 0 0 0 0 0\nframes 5\n" +
+                "down 1 trigger\nframes 5\nctrl 1 cell -1 1 0\nframes 10\nctrl 1 cell -1 0 0\nframes 10\nup 1 trigger\nframes 30\n" +
+                "down 1 touchpad\nframes 5\nup 1 touchpad\nframes 30\nquit\n", Slot1(0, -1, 0, 0, -1, 0, 1, -1, 0, 2));
+            Assert.Equal("1/43 (-1,0,2)", Blocks(run));
+        }
+
         [Fact]
         public void Job10_UndoAndRedo()
         {

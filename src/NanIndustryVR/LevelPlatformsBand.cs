@@ -199,6 +199,7 @@ namespace NanIndustryVR
                         // Destroyed immediately so the temporary camera does not render again
                         // before the end of the frame.
                         DestroyImmediate(cam_gobj);
+                        Destroy(rt);
                         Level.SaveScreenshotFile(level, data);
                     }
                     finally

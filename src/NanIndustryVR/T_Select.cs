@@ -188,6 +188,11 @@ namespace NanIndustryVR
 				moving_undo = undo_step.Apply(World.model);
 				World.undo_redo.undos.Push(moving_undo);
 			}
+			else
+			{
+				foreach (var block in move)
+					new_positions.Add(block.position);
+			}
 
 			World.ReloadWorld();
 			SceneLoader.world.selection = new_positions;

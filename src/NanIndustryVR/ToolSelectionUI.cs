@@ -324,9 +324,8 @@ public class ToolSelectionUI : MonoBehaviour
             if (!gr.ToolBoxIsActive())
                 continue;
             Transform grt = gr.transform;
-            // One copy of the tool is made per child it has, not one per tool.
             for (int i = 0; i < grt.childCount; ++i)
-                Instantiate(grt.gameObject, anim, true);
+                Instantiate(grt.GetChild(i).gameObject, anim, true);
         }
 
 

@@ -273,7 +273,7 @@ namespace NanIndustryVR {
 
         /// <summary>
         /// Hides texts while running, leaves them alone on menu events, and spawns them after the
-        /// current event in all other contexts. Only the first text is checked for duplicates.
+        /// current event in all other contexts, unless they are already there.
         /// </summary>
         static void FullLevel(EContext ctx, int number, int number2 = -1, bool bob = true)
         {
@@ -292,7 +292,7 @@ namespace NanIndustryVR {
             {
                 if (!HasText(number))
                     SpawnText(number, bob: bob);
-                if (number2 >= 0)
+                if (number2 >= 0 && !HasText(number2))
                     SpawnText(number2, bob: bob);
             });
         }
